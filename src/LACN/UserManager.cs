@@ -1,0 +1,11 @@
+using Beans;
+
+namespace LACN
+{
+    /// <summary>
+    /// Declares no members or behaviour.
+    /// </summary>
+    public class UserManager
+    {
+    }
+}
