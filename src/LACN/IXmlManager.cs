@@ -9,7 +9,7 @@ namespace LACN
     /// Builds the reporting-period XML message and lists the preventive procedure codes a plugin
     /// requires.
     /// </summary>
-    internal interface IXmlManager
+    public interface IXmlManager
     {
         XmlDocument CreateXml(User user, DateTime inizioTappa, DateTime fineTappa, List<Assistito59Bis> assistiti);
         List<string> RequiredPpip();

@@ -408,7 +408,7 @@ namespace LACN
                 node.InnerText = string.IsNullOrEmpty(item.CodiceTao) ? string.Empty : item.CodiceTao;
                 TaoNAOitem.AppendChild(node);
 
-                node = Doc.CreateElement("regICDIX_TAONAO");
+                node = Doc.CreateElement("datadiagnosiICDIX_TAONAO");
                 if (item.DateDiagnosiTao != null)
                     node.InnerText = ((DateTime)item.DateDiagnosiTao).ToString("yyyyMMdd");
                 TaoNAOitem.AppendChild(node);

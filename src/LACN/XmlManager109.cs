@@ -83,12 +83,12 @@ namespace LACN
                 // outputs differ in child order.
                 foreach (Ricovero r in assistito.Ricoveri)
                 {
-                    XmlNode RichiestaRicoveroNode = XmlManager106.CreaNodoRichiestaRicovero(r, res);
+                    XmlNode RichiestaRicoveroNode = XmlManager112.CreaNodoRichiestaRicovero(r, res);
                     nAssistito.AppendChild(RichiestaRicoveroNode);
                 }
                 foreach (Visita v in assistito.Visite)
                 {
-                    XmlNode Visita = XmlManager106.CreaNodoVisita(v, res);
+                    XmlNode Visita = XmlManager112.CreaNodoVisita(v, res);
                     nAssistito.AppendChild(Visita);
                 }
                 foreach (PPIP p in assistito.Ppips)

@@ -1,0 +1,14 @@
+namespace LACN
+{
+    /// <summary>
+    /// The step of a download that a ProgressArgs reports.
+    /// </summary>
+    public enum Step
+    {
+        SendRequest,
+        ReceivedData,
+        FillData,
+        SaveData,
+        AlertData
+    }
+}

@@ -1,0 +1,261 @@
+// Stand-in for the host program's beans library (namespaces Beans, Beans.Beans, Beans.Interface,
+// Eu.Dedalus.MilleCommons.Beans, Eu.Teltaza.MilleCommons.Beans): the data classes the host hands to
+// LACN, with only the members LACN uses.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Beans.Interface;
+
+namespace Beans.Interface
+{
+    public interface IIdMw
+    {
+        string IdStr { get; }
+        string IdEsa { get; }
+    }
+}
+
+namespace Beans
+{
+    /// <summary>An id of the host's records; the stand-in keeps one string for both forms.</summary>
+    public class IdMwGeneric : IIdMw
+    {
+        public IdMwGeneric(string id)
+        {
+            if (id == null) throw new ArgumentNullException(nameof(id));
+            IdStr = id;
+        }
+        public string IdStr { get; }
+        public string IdEsa => IdStr;
+        public override string ToString() => IdStr;
+        public override bool Equals(object obj) => obj is IIdMw o && o.IdStr == IdStr;
+        public override int GetHashCode() => IdStr.GetHashCode();
+    }
+
+    public class IdMwPatient : IdMwGeneric { public IdMwPatient(string id) : base(id) { } }
+
+    public class IdMwUser : IdMwGeneric { public IdMwUser(string id) : base(id) { } }
+
+    public interface IUser
+    {
+        string CodiceRegione { get; }
+        string CodiceAsl { get; }
+        string CodiceRegionale { get; }
+        string CodiceFiscale { get; }
+        string Cognome { get; }
+        string Nome { get; }
+    }
+
+    public interface IPdsUser
+    {
+        string CodiceRegione { get; }
+    }
+
+    public class User : IUser, IPdsUser
+    {
+        public IdMwUser IdMw { get; set; }
+        public string CodiceRegione { get; set; }
+        public string CodiceAsl { get; set; }
+        public string CodiceRegionale { get; set; }
+        public string CodiceFiscale { get; set; }
+        public string Cognome { get; set; }
+        public string Nome { get; set; }
+    }
+
+    public enum Convenzione { Sanitario, NonSanitario }
+
+    public enum TipoAssistito { Residente, CasoOccasionale, Europeo, Nonassistito, TurismoSociale }
+
+    public enum LivelloPrivacy { Appieno, Parziale, Nessuno }
+
+    public enum tipoErrore { Nessuno, ProblemaRicovero, CodiceFiscale, DataNascita, ComuneNascita }
+
+    public enum Tipologia
+    {
+        V001, V002, V003, V004, VZ01, VZ02,
+        Domicilio, Ambulatorio, Punto_di_primo_intervento, Pronto_Soccorso, Pronta_disponibilit, Altro,
+        PrimaVisita, VisitaDiControllo, Bilancio, PrescrizioneICP, PedInsenzionePreEvidente, PrevenzioneCitoMammo,
+        Ambulatoriale, HSP, Consulenza, ADI, Day_Service,
+        AmbulatoriataleBreve, AssistenzaPrimariaEmergenza, MedicinaGenerale, Ospedaliera, AssistenzaProtesica,
+        DimissioniOspedaliere, DimissioniSPDC, FascicoloDigitale,
+        SuccessivaPiuTardi, Chiusura, Oblazione, PromemoriaMancataVisita, Ridiscussione, CronicoNonAttivabile
+    }
+
+    public enum TipoRicovero
+    {
+        Pronto_Soccorso, Specialistico, Ostetrico, Urgenza, Programmato, Aggiornamento, Revoca,
+        Urgente, Ottocinque, Ordinario, Preospedaliero, DayHospital, Day_Surgery, Day_Hospital, LungoDegente
+    }
+
+    public enum TipoDiagnosi { Principale, Secondaria, Sconosciuta, Concomitante, DaEscludere }
+
+    public class Comune
+    {
+        public string Descrizione { get; set; }
+        public string CodiceCatastale { get; set; }
+        public string CodiceIstat { get; set; }
+    }
+
+    public class Paziente : Beans.PazienteBase
+    {
+        public IdMwPatient IdMw { get; set; }
+        public string ComuneNascita { get; set; }
+        public LivelloPrivacy LivelloPrivacy { get; set; }
+        public string ErrorMessage { get; set; }
+        public Convenzione TipoConvenzione { get; set; }
+        public TipoAssistito DettaglioConvenzione { get; set; }
+    }
+
+    public class Assistito59Bis : Beans.PazienteBase
+    {
+        public Assistito59Bis() { }
+        public Assistito59Bis(Paziente p) { }
+        public IIdMw IdMw { get; set; }
+        public string ComuneNascita { get; set; }
+        public string ComuneNascitaCodiceCatastale { get; set; }
+        public string ComuneNascitaCodiceIstat { get; set; }
+        public LivelloPrivacy LivelloPrivacy { get; set; }
+        public string ErrorMessage { get; set; }
+        public bool Errore { get; set; }
+        public tipoErrore TipoErrore { get; set; }
+        public string DescErrore { get; set; }
+        public List<Ricovero> Ricoveri { get; } = new List<Ricovero>();
+        public List<Visita> Visite { get; } = new List<Visita>();
+        public List<PPIP> Ppips { get; } = new List<PPIP>();
+        public PDTA PDTA { get; set; }
+    }
+
+    public class Visita
+    {
+        public IIdMw IdPaziente { get; set; }
+        public string IdPrestazioneOvisita { get; set; }
+        public string NomePrestazione { get; set; }
+        public Tipologia Tipologia { get; set; }
+        public DateTime DataEffettuazione { get; set; }
+        public string Medico { get; set; }
+    }
+
+    public class PPIP : Visita
+    {
+        public string Codice { get; set; }
+        public string Descrizione { get; set; }
+        public string Esecutore { get; set; }
+    }
+
+    public class Ricovero : Visita
+    {
+        public MotivoRicovero Motivo { get; set; }
+        public TipoRicovero Tipo { get; set; }
+        public TipoDiagnosi TipoDiagnosi { get; set; }
+    }
+
+    public class MotivoRicovero
+    {
+        public string Ipotesi { get; set; }
+        public string CodiceICPC2 { get; set; }
+        public string CodiceICD9 { get; set; }
+    }
+
+    public class Impegnativa { }
+
+    public class Cap
+    {
+        public Cap(string cap, string comune, string provincia)
+        {
+            Id = cap; Comune = comune; Provincia = provincia;
+        }
+        public string Id { get; }
+        public string Comune { get; }
+        public string Provincia { get; }
+    }
+
+    public class PromemeoriaMailToken
+    {
+        public string Entry { get; set; }
+        public Stream PromemmoriaStream { get; set; }
+    }
+
+    public class PDTA
+    {
+        public string Bmi { get; set; }
+        public DateTime? DateBmi { get; set; }
+        public bool RegAbitudineFumo { get; set; }
+        public DateTime? DateFumo { get; set; }
+        public bool RegConsumoAlcool { get; set; }
+        public DateTime? DateAlcool { get; set; }
+        public bool RegAttivitaFisica { get; set; }
+        public DateTime? DateAttivitaFisica { get; set; }
+        public string RegCounsellingTabagismo { get; set; }
+        public string RegCounsellingAlcool { get; set; }
+        public string RegMCV10Anni { get; set; }
+        public DateTime? DateMCV10Anni { get; set; }
+        public IEnumerable<DiabetePDTA> ListDiabete { get; set; }
+        public IEnumerable<BPCOpdta> ListBPCO { get; set; }
+    }
+
+    public class DiabetePDTA
+    {
+        public string RegICDIXdiabete { get; set; }
+        public DateTime? DataDiagnosi { get; set; }
+        public string RegSenPressoria { get; set; }
+        public string RegGlicata { get; set; }
+        public DateTime? DataRegGlicata { get; set; }
+        public bool RegPao { get; set; }
+        public DateTime? DataRegPao { get; set; }
+        public string RegCreatinina { get; set; }
+        public DateTime? DataRegCreatinina { get; set; }
+        public string RegMicroAlbuminuria { get; set; }
+        public DateTime? DataRegMicroAlbuminuria { get; set; }
+        public string RegColesteroloLDL { get; set; }
+        public DateTime? DataRegColesteroloLDL { get; set; }
+        public string RegFundus { get; set; }
+        public DateTime? DataFundus { get; set; }
+    }
+
+    public class BPCOpdta
+    {
+        public string RegICDIXbpco { get; set; }
+        public DateTime? DataDiagnosi { get; set; }
+        public string Per100FEV1 { get; set; }
+        public DateTime? DataSpirometria { get; set; }
+        public string RegStadioAgenas { get; set; }
+        public DateTime? DataRegStadio { get; set; }
+        public bool VaccInfluenza { get; set; }
+        public DateTime? DataVaccinoInfluenza { get; set; }
+        public bool BroncoDilatatoreATCR03 { get; set; }
+        public DateTime? DataATCR03 { get; set; }
+    }
+}
+
+namespace Beans.Beans
+{
+    public class PazienteBase
+    {
+        public string CodiceFiscale { get; set; }
+        public string Cognome { get; set; }
+        public string Nome { get; set; }
+        public Eu.Dedalus.MilleCommons.Beans.Sesso Sesso { get; set; }
+        public DateTime? DataNascita { get; set; }
+    }
+}
+
+namespace Eu.Dedalus.MilleCommons.Beans
+{
+    /// <summary>The host's sex enum; its generations' names for one value share that value.</summary>
+    public enum Sesso
+    {
+        NonDefinito = 0,
+        Maschile = 1, Maschio = 1, MASCHILE = 1, M = 1,
+        Femminile = 2, Femmina = 2, FEMMINILE = 2, F = 2
+    }
+}
+
+namespace Eu.Teltaza.MilleCommons.Beans
+{
+    /// <summary>The other generation's names for the same values.</summary>
+    public static class Sesso
+    {
+        public const Eu.Dedalus.MilleCommons.Beans.Sesso M = Eu.Dedalus.MilleCommons.Beans.Sesso.M;
+        public const Eu.Dedalus.MilleCommons.Beans.Sesso F = Eu.Dedalus.MilleCommons.Beans.Sesso.F;
+    }
+}

@@ -1,0 +1,96 @@
+// Stand-in for the host's Utility library (namespace Utility): registry access on the real
+// Microsoft.Win32 registry, a reversible cipher keyed by the doctor's code, small string helpers
+// and the top-most message box.
+using System;
+using System.Diagnostics;
+using System.Text;
+using Microsoft.Win32;
+
+namespace Utility
+{
+    public static class Tools
+    {
+        public static RegistryKey HKLM()
+        {
+            return Registry.LocalMachine;
+        }
+
+        public static RegistryKey HKCU()
+        {
+            return Registry.CurrentUser;
+        }
+
+        /// <summary>Reads a value as text; empty when the key or the value is not there.</summary>
+        public static string RegistryGet(RegistryKey hive, string keyPath, string valueName)
+        {
+            using (RegistryKey key = hive.OpenSubKey(keyPath))
+            {
+                object value = key?.GetValue(valueName);
+                return value == null ? string.Empty : value.ToString();
+            }
+        }
+
+        public static void RegistrySet(RegistryKey hive, string keyPath, string valueName, string value)
+        {
+            using (RegistryKey key = hive.CreateSubKey(keyPath))
+            {
+                key.SetValue(valueName, value ?? string.Empty);
+            }
+        }
+
+        private const string Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+
+        /// <summary>
+        /// Shifts each letter or digit of text by the matching character of key over the 36
+        /// upper-case letters and digits; any other character is kept. Decipher reverses it.
+        /// </summary>
+        public static string Encipher(string text, string key)
+        {
+            return Shift(text, key, 1);
+        }
+
+        public static string Decipher(string text, string key)
+        {
+            return Shift(text, key, -1);
+        }
+
+        private static string Shift(string text, string key, int direction)
+        {
+            if (string.IsNullOrEmpty(key)) throw new ArgumentException("A key is needed", nameof(key));
+            key = key.ToUpperInvariant();
+            StringBuilder sb = new StringBuilder(text.Length);
+            for (int i = 0; i < text.Length; i++)
+            {
+                int pos = Alphabet.IndexOf(char.ToUpperInvariant(text[i]));
+                int k = Alphabet.IndexOf(key[i % key.Length]);
+                if (pos < 0 || k < 0)
+                {
+                    sb.Append(text[i]);
+                    continue;
+                }
+                sb.Append(Alphabet[((pos + direction * k) % 36 + 36) % 36]);
+            }
+            return sb.ToString();
+        }
+    }
+
+    public static class GenericUtils
+    {
+        public static bool IsNumeric(string text)
+        {
+            return double.TryParse(text, out _);
+        }
+    }
+
+    /// <summary>The host's message box kept above every window; the stand-in writes the text to the trace and keeps it.</summary>
+    public static class TopMostMessageBox
+    {
+        public static string LastMessage { get; private set; }
+
+        public static void Show(string message)
+        {
+            LastMessage = message;
+            Trace.WriteLine(message);
+        }
+    }
+}
