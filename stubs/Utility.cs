@@ -3,8 +3,10 @@
 // and the top-most message box.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using Microsoft.Win32;
+using MilleBridge.Queue;
 
 namespace Utility
 {
@@ -76,9 +78,56 @@ namespace Utility
 
     public static class GenericUtils
     {
+        /// <summary>The host's database connection string; the stand-in host sets it.</summary>
+        public static string ConnectionString { get; set; } = "Data Source=queue.db3";
+
         public static bool IsNumeric(string text)
         {
             return double.TryParse(text, out _);
+        }
+
+        public static string MilleDbCnnString()
+        {
+            return ConnectionString;
+        }
+
+        /// <summary>Reads the "Data Source" of a "key=value;..." connection string.</summary>
+        public static DBConnectionParams GetParamsFromMillePs_dsn(string connectionString)
+        {
+            var result = new DBConnectionParams();
+            foreach (string part in connectionString.Split(';'))
+            {
+                string[] kv = part.Split(new[] { '=' }, 2);
+                if (kv.Length == 2 && kv[0].Trim().Equals("Data Source", StringComparison.OrdinalIgnoreCase))
+                    result.DataSource = kv[1].Trim();
+            }
+            return result;
+        }
+
+        public static byte[] EncodeAsBinary(string filePath)
+        {
+            return File.ReadAllBytes(filePath);
+        }
+    }
+
+    /// <summary>The Italian fiscal code check: sixteen characters in the code's pattern and the right check letter.</summary>
+    public static class CodiceFiscaleUtils
+    {
+        private static readonly int[] OddValues = { 1, 0, 5, 7, 9, 13, 15, 17, 19, 21, 2, 4, 18, 20, 11, 3, 6, 8, 12, 14, 16, 10, 22, 25, 24, 23 };
+
+        public static bool Check(string cf)
+        {
+            if (cf == null) return false;
+            cf = cf.ToUpperInvariant();
+            if (!System.Text.RegularExpressions.Regex.IsMatch(cf, "^[A-Z]{6}[0-9LMNPQRSTUV]{2}[A-Z][0-9LMNPQRSTUV]{2}[A-Z][0-9LMNPQRSTUV]{3}[A-Z]$")) return false;
+            int sum = 0;
+            for (int i = 0; i < 15; i++)
+            {
+                char c = cf[i];
+                int index = char.IsDigit(c) ? c - '0' : c - 'A';
+                sum += i % 2 == 0 ? OddValues[index] : index;
+            }
+            return cf[15] == (char)('A' + sum % 26);
         }
     }
 

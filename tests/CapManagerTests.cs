@@ -9,9 +9,23 @@ namespace LACN.Tests
     {
         private static readonly string Db = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cap.db");
 
+        /// <summary>
+        /// The host registers the System.Data.SQLite invariant name in its config (App.config here).
+        /// Under the test runner Mono does not always merge this assembly's config, so the same
+        /// registration is added to the loaded system.data section when it is missing.
+        /// </summary>
+        private static void RegisterSqlite()
+        {
+            var section = (System.Data.DataSet)System.Configuration.ConfigurationManager.GetSection("system.data");
+            System.Data.DataTable table = section.Tables["DbProviderFactories"];
+            if (table.Select("InvariantName = 'System.Data.SQLite'").Length == 0)
+                table.Rows.Add("SQLite", "SQLite through Mono.Data.Sqlite", "System.Data.SQLite", typeof(SqliteFactory).AssemblyQualifiedName);
+        }
+
         [Fact]
         public void LooksUpAndChecksPostalCodes()
         {
+            RegisterSqlite();
             var empty = new CapManager();
             Assert.Empty(empty.GetCapList("ROMA"));
             Assert.False(empty.CapIsValid("ROMA", "00118"));

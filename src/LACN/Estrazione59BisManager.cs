@@ -547,7 +547,7 @@ namespace LACN
             if (ASL_THIENE.Equals(asl)) manager = new XmlManager104();
             if (ASL_OVEST_VICENTINO.Equals(asl)) manager = new XmlManager105();
             // ASL 115 shares the layout used for 106.
-            if (ASL_ALTAPADOVANA.Equals(asl) || ASL_VICENZA.Equals(asl)) manager = new XmlManager106();
+            if (ASL_ALTAPADOVANA.Equals(asl) || ASL_VICENZA.Equals(asl)) manager = new XmlManager112();
             if (ASL_VENEZIANA.Equals(asl)) manager = new XmlManager112();
             if (ASL_MIRANO.Equals(asl)) manager = new XmlManager113();
             if (ASL_ROVIGO.Equals(asl)) manager = new XmlManager118();
