@@ -17,7 +17,7 @@ namespace Millennium.Security
         {
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
-            try { return store.Certificates; }
+            try { return new X509Certificate2Collection(store.Certificates); }
             finally { store.Close(); }
         }
 

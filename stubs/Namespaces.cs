@@ -11,5 +11,4 @@ namespace X1V1Common { internal static class NamespaceMarker { } }
 namespace Millewin.Contract { internal static class NamespaceMarker { } }
 namespace Logger { internal static class NamespaceMarker { } }
 namespace Utility.CN { internal static class NamespaceMarker { } }
-namespace Millennium.Security.SmartcardLibrary { internal static class NamespaceMarker { } }
-namespace Millennium.Security { internal static class NamespaceMarker { } }
+namespace Millennium.Security.SmartcardLibrary.CardEntry { internal static class NamespaceMarker { } }

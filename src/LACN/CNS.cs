@@ -35,7 +35,7 @@ namespace LACN
         /// carries over between operators and later sessions.
         /// </summary>
         private static int tentativoPin = 1;
-        public static X509Certificate2 ImpostaCertificato(string codiceFiscaleOperatore, ref string pinSmartCard)
+        public static X509Certificate2 ImpostaCertificatoSogei(string codiceFiscaleOperatore, ref string pinSmartCard)
         {
             X509Certificate2 cert;
 
