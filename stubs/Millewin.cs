@@ -33,6 +33,9 @@ namespace Millennium.Millewin.Contract
         public List<Ricovero> Ricoveri { get; } = new List<Ricovero>();
         public List<Comune> Comuni { get; } = new List<Comune>();
         public Dictionary<string, string> Opzioni { get; } = new Dictionary<string, string>();
+        public Credenziali CredenzialiTS { get; set; }
+        public Credenziali CredenzialiRegionali { get; set; }
+        public bool CredenzialiTSBloccate { get; set; }
     }
 
     public class InMemoryMillewin : IMillewin

@@ -86,6 +86,17 @@ namespace Utility
             return double.TryParse(text, out _);
         }
 
+        /// <summary>Reads the host's yes/no option text ("S"/"N", "Y"/"N", "1"/"0", true/false).</summary>
+        public static bool StrToYesNo(string text, bool defaultValue)
+        {
+            switch ((text ?? "").Trim().ToUpperInvariant())
+            {
+                case "S": case "SI": case "Y": case "YES": case "1": case "TRUE": return true;
+                case "N": case "NO": case "0": case "FALSE": return false;
+                default: return defaultValue;
+            }
+        }
+
         public static string MilleDbCnnString()
         {
             return ConnectionString;
