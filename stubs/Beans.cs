@@ -158,6 +158,21 @@ namespace Beans
 
     public class Impegnativa { }
 
+    public enum ePrescriptionErrorType
+    {
+        GenericError, HTTPError, CredenzialiInvalide, CredenzialiNonValide, PasswordScaduta, UtenteScaduto, UtenteDisabilitato,
+        ServerNonRaggiungibile, AUTHENTICATION_ERROR, PASSWORD_EXPIRED, WRONG_CREDENTIAL_FORMAT, WRONG_PASSWORD
+    }
+
+    public class ePrescriptionException : Exception
+    {
+        public ePrescriptionException(ePrescriptionErrorType type, string message, Exception inner = null) : base(message, inner)
+        {
+            Type = type;
+        }
+        public ePrescriptionErrorType Type { get; }
+    }
+
     public class Cap
     {
         public Cap(string cap, string comune, string provincia)

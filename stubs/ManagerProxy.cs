@@ -70,12 +70,12 @@ namespace DAO.Millewin
             File.WriteAllText(Path.Combine(dir, name), content ?? string.Empty, Encoding.UTF8);
         }
 
-        public void LogRequest(string xml, string area, string name, string ext, bool forced)
+        public void LogRequest(string xml, string area, string name, string ext = ".xml", bool forced = false)
         {
             Write(Path.Combine("Log", area), name + "_request" + ext, xml);
         }
 
-        public void LogResponse(string xml, string area, string name, string ext, bool forced)
+        public void LogResponse(string xml, string area, string name, string ext = ".xml", bool forced = false)
         {
             Write(Path.Combine("Log", area), name + "_response" + ext, xml);
         }
@@ -148,6 +148,27 @@ namespace DAO.Millewin
         public string getResource(string name)
         {
             return File.ReadAllText(ManagerProxy.PathOf(Path.Combine("XSLT", name)));
+        }
+    }
+}
+
+namespace DAO.Millewin
+{
+    /// <summary>
+    /// Turns the national service's refusals into the host's exception with a message for the
+    /// person; any other exception is left to the caller.
+    /// </summary>
+    public static class MefErrorMessage
+    {
+        public static void ManageExceptionMessage(Exception ex)
+        {
+            string text = (ex.Message ?? "").ToLower();
+            if (text.Contains("rejected by policy") || text.Contains("credenziali invalide") || text.Contains("nome utente non può essere vuoto"))
+                throw new Beans.ePrescriptionException(Beans.ePrescriptionErrorType.CredenzialiNonValide, "Credenziali non valide: " + ex.Message, ex);
+            if (text.Contains("pincode"))
+                throw new Beans.ePrescriptionException(Beans.ePrescriptionErrorType.CredenzialiNonValide, "Pincode non valido: " + ex.Message, ex);
+            if (text.Contains("password scaduta"))
+                throw new Beans.ePrescriptionException(Beans.ePrescriptionErrorType.PasswordScaduta, "Password scaduta: " + ex.Message, ex);
         }
     }
 }

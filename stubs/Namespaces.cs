@@ -1,8 +1,6 @@
 // Stand-in: namespaces of the host's libraries that LACN's files import but from which the
 // compiled files use no type. They each hold one internal marker type so that the namespace exists in
 // the stand-in assembly and the imports resolve.
-namespace Eu.Dedalus.MilleCommons.Utility { internal static class NamespaceMarker { } }
-namespace Eu.Teltaza.MilleCommons.Utility { internal static class NamespaceMarker { } }
 namespace Eu.Teltaza.MilleCommons.Beans.Beans { internal static class NamespaceMarker { } }
 namespace RemoteATFPDS { internal static class NamespaceMarker { } }
 namespace Requests.SaveIllnessCertificate { internal static class NamespaceMarker { } }

@@ -69,44 +69,22 @@ namespace LACN.Tests
         }
 
         /// <summary>
-        /// Without a PIN from the caller the form asks for it. A timer on the form's thread plays the
-        /// person: it types a wrong PIN and closes each message box. After the second wrong PIN the
+        /// Without a PIN from the caller the form asks for it. After the second wrong PIN the
         /// cached certificate choice is dropped and the card software is left the last attempt.
         /// </summary>
         [Fact]
         public void TwoWrongPinsAtTheFormDropTheCachedChoice()
         {
-            Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "the form needs a display (xvfb-run)");
             SmartcardManager.Readers.Add("Lettore USB");
             SmartcardManager.CardInserted = true;
             using (new TestCertificate())
+            using (var person = new PinFormPerson("99999"))
             {
-                var boxes = new System.Collections.Generic.List<string>();
-                var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (s, e) =>
-                {
-                    foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
-                    {
-                        if (f is frmPIN pinForm)
-                        {
-                            pinForm.Controls["txtPin"].Text = "99999";
-                            ((System.Windows.Forms.Button)pinForm.Controls["btnOk"]).PerformClick();
-                        }
-                        else
-                        {
-                            boxes.Add(f.Text);
-                            f.Close();
-                        }
-                        return;
-                    }
-                };
-                timer.Start();
                 string pin = null;
                 CNS.ImpostaCertificatoSogei(Cf, ref pin);
-                timer.Stop();
                 Assert.Equal("ULTIMO_TENTATIVO", pin);
                 Assert.False(File.Exists(Cache));
-                Assert.Equal(3, boxes.Count);
+                Assert.Equal(3, person.Closed.Count);
             }
         }
     }
