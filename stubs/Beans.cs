@@ -60,6 +60,7 @@ namespace Beans
         public string CodiceFiscale { get; set; }
         public string Cognome { get; set; }
         public string Nome { get; set; }
+        public bool IsSostitutoCensitoAsl { get; set; }
     }
 
     public enum Convenzione { Sanitario, NonSanitario }

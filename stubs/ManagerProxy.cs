@@ -100,7 +100,7 @@ namespace DAO.Millewin
         }
 
         /// <summary>The current user's certificate with that serial number, or null.</summary>
-        public X509Certificate2 getResourceFromStore(string serialNumber, bool validOnly)
+        public X509Certificate2 getResourceFromStore(string serialNumber, bool validOnly = false)
         {
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);

@@ -22,6 +22,22 @@ namespace Millennium.Millewin.Contract
         List<Comune> GetComuni(string descrizione);
         string GetOpzione(TipoOpzione tipo, string nome);
         void SetOpzione(TipoOpzione tipo, string nome, string valore);
+        void InserisciCertificatoConAllegato(string idPaziente, string tipoReferto, string idCertificato, string testo, string allegato,
+            DateTime data, DateTime? dataInizio, int? giorni, string diagnosi);
+    }
+
+    /// <summary>A certificate filed in a patient's record.</summary>
+    public class CertificatoArchiviato
+    {
+        public string IdPaziente { get; set; }
+        public string TipoReferto { get; set; }
+        public string IdCertificato { get; set; }
+        public string Testo { get; set; }
+        public string Allegato { get; set; }
+        public DateTime Data { get; set; }
+        public DateTime? DataInizio { get; set; }
+        public int? Giorni { get; set; }
+        public string Diagnosi { get; set; }
     }
 
     /// <summary>The host's records. Each activity names its patient and the doctor it belongs to.</summary>
@@ -36,6 +52,7 @@ namespace Millennium.Millewin.Contract
         public Credenziali CredenzialiTS { get; set; }
         public Credenziali CredenzialiRegionali { get; set; }
         public bool CredenzialiTSBloccate { get; set; }
+        public List<CertificatoArchiviato> Certificati { get; } = new List<CertificatoArchiviato>();
     }
 
     public class InMemoryMillewin : IMillewin
@@ -91,6 +108,16 @@ namespace Millennium.Millewin.Contract
         public void SetOpzione(TipoOpzione tipo, string nome, string valore)
         {
             BackEnd.Opzioni[Key(tipo, nome)] = valore;
+        }
+
+        public void InserisciCertificatoConAllegato(string idPaziente, string tipoReferto, string idCertificato, string testo, string allegato,
+            DateTime data, DateTime? dataInizio, int? giorni, string diagnosi)
+        {
+            BackEnd.Certificati.Add(new CertificatoArchiviato
+            {
+                IdPaziente = idPaziente, TipoReferto = tipoReferto, IdCertificato = idCertificato, Testo = testo, Allegato = allegato,
+                Data = data, DataInizio = dataInizio, Giorni = giorni, Diagnosi = diagnosi
+            });
         }
     }
 

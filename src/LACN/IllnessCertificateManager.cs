@@ -12,6 +12,7 @@ using IllnessCertificate;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 using DAO.Millewin;
+using DAO;
 
 namespace LACN
 {
