@@ -17,7 +17,7 @@ namespace Beans.Interface
 
 namespace Beans
 {
-    /// <summary>An id of the host's records; the stand-in keeps one string for both forms.</summary>
+    /// <summary>An id of the host's records.</summary>
     public class IdMwGeneric : IIdMw
     {
         public IdMwGeneric(string id)
@@ -26,7 +26,8 @@ namespace Beans
             IdStr = id;
         }
         public string IdStr { get; }
-        public string IdEsa => IdStr;
+        /// <summary>The id in the host's hexadecimal form.</summary>
+        public string IdEsa => Utility.StringExtensions.StringToHex(IdStr);
         public override string ToString() => IdStr;
         public override bool Equals(object obj) => obj is IIdMw o && o.IdStr == IdStr;
         public override int GetHashCode() => IdStr.GetHashCode();
@@ -49,6 +50,8 @@ namespace Beans
     public interface IPdsUser
     {
         string CodiceRegione { get; }
+        string CodiceAsl { get; }
+        string CodiceFiscale { get; }
     }
 
     public class User : IUser, IPdsUser
@@ -105,6 +108,12 @@ namespace Beans
         public string ErrorMessage { get; set; }
         public Convenzione TipoConvenzione { get; set; }
         public TipoAssistito DettaglioConvenzione { get; set; }
+        /// <summary>The id of the doctor whose patient this is.</summary>
+        public string Titolare { get; set; }
+        /// <summary>The doctor asked that the import leave this patient's records alone.</summary>
+        public bool NonModificare { get; set; }
+        public List<Esenzione> Esenzioni { get; } = new List<Esenzione>();
+        public List<string> Avvisi { get; } = new List<string>();
     }
 
     public class Assistito59Bis : Beans.PazienteBase
@@ -157,7 +166,58 @@ namespace Beans
         public string CodiceICD9 { get; set; }
     }
 
-    public class Impegnativa { }
+    /// <summary>A prescription held by the host.</summary>
+    public class Impegnativa
+    {
+        public string Id { get; set; }
+        public IIdMw IdPazienteMw { get; set; }
+        public DateTime Data { get; set; }
+        /// <summary>The scanned barcodes (Bar1 + Bar2, 15 characters), when printed on a pre-numbered form.</summary>
+        public string IdAggiuntivo { get; set; }
+        public string Commento { get; set; }
+        /// <summary>The prescriber, for GetImpegnativeByPrescriptorId.</summary>
+        public string IdPrescrittore { get; set; }
+        public bool Scansionata { get; set; }
+        public string CodiceMinsan { get; set; }
+        public string Descrizione { get; set; }
+        public int Quantita { get; set; } = 1;
+    }
+
+    /// <summary>An exemption held on a patient's record.</summary>
+    public class Esenzione
+    {
+        public string Codice { get; set; }
+        public string Nome { get; set; }
+        public DateTime? DataRilascio { get; set; }
+        public DateTime? DataScadenza { get; set; }
+        public IIdMw IdPazienteMw { get; set; }
+        public string Sigla { get; set; }
+        public bool Attiva { get; set; } = true;
+    }
+
+    public class PazienteEsenteReddito
+    {
+        public string IdPaziente { get; set; }
+        public string CodiceFiscale { get; set; }
+        public string Cognome { get; set; }
+        public string Nome { get; set; }
+        public string CodiceEsenzione { get; set; }
+        public DateTime DataDa { get; set; }
+        public DateTime DataA { get; set; }
+        public string CodiceAsl { get; set; }
+        public string CodiceRegione { get; set; }
+    }
+
+    public class ListaPazientiPerRedditoResponse
+    {
+        public string CodiceAsl { get; set; }
+        public string CodiceErrore { get; set; }
+        public string CodiceRegione { get; set; }
+        public string DescrizioneErrore { get; set; }
+        public string CodiceFiscaleMedico { get; set; }
+        public string UserId { get; set; }
+        public List<PazienteEsenteReddito> Assistiti { get; set; }
+    }
 
     public enum ePrescriptionErrorType
     {

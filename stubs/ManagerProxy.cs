@@ -23,6 +23,7 @@ namespace DAO.Millewin
         public CertManager CertManager { get; } = new CertManager();
         public PropertiesManager PropertiesManager { get; } = new PropertiesManager();
         public XsltManager XsltManager { get; } = new XsltManager();
+        public System.Xml.XmlResolver XmlResolver { get; } = new System.Xml.XmlUrlResolver();
 
         internal static string PathOf(string relative)
         {

@@ -27,8 +27,24 @@ namespace Sogei
         public DateTime? DataRevoca { get; set; }
     }
 
+    /// <summary>A patient exempt by income, as the service lists them for a doctor.</summary>
+    public class EsenteReddito
+    {
+        public string CodiceFiscale { get; set; }
+        public string Cognome { get; set; }
+        public string Nome { get; set; }
+        public string CodiceEsenzione { get; set; }
+        public DateTime DataDa { get; set; }
+        public DateTime DataA { get; set; }
+        public string Medico { get; set; }
+        public string CodiceAsl { get; set; }
+        public string CodiceRegione { get; set; }
+    }
+
     public static class NationalService
     {
+        public static List<EsenteReddito> Esenti { get; } = new List<EsenteReddito>();
+
         /// <summary>User name to password.</summary>
         public static Dictionary<string, string> Accounts { get; } = new Dictionary<string, string>();
 
@@ -42,7 +58,7 @@ namespace Sogei
 
         public static void Reset()
         {
-            Accounts.Clear(); Pins.Clear(); Owners.Clear(); Anagrafe.Clear();
+            Accounts.Clear(); Pins.Clear(); Owners.Clear(); Anagrafe.Clear(); Esenti.Clear();
         }
 
         /// <summary>Registers a doctor's account and PIN.</summary>
@@ -93,10 +109,10 @@ namespace Sogei
         /// </summary>
         public static string Authenticate(string username, string password, X509CertificateCollection certificates, string richiedente)
         {
-            if ("cns_mode".Equals(password, StringComparison.OrdinalIgnoreCase))
+            if ("cns_mode".Equals(password, StringComparison.OrdinalIgnoreCase) || (string.IsNullOrEmpty(username) && certificates != null && certificates.Count > 0))
             {
-                foreach (X509Certificate c in certificates)
-                    if (SmartcardManager.Unlocked.Contains(new X509Certificate2(c).Thumbprint)) return richiedente;
+                foreach (X509Certificate c in certificates ?? new X509CertificateCollection())
+                    if (c != null && SmartcardManager.Unlocked.Contains(new X509Certificate2(c).Thumbprint)) return richiedente;
                 throw Fault("Rejected by policy. (from client)");
             }
             if (string.IsNullOrEmpty(username)) throw Fault("Il nome utente non può essere vuoto");

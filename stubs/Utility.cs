@@ -40,6 +40,14 @@ namespace Utility
             }
         }
 
+        public static void SaveXml(string xml, string path, bool indent)
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            using (var w = System.Xml.XmlWriter.Create(path, new System.Xml.XmlWriterSettings { Indent = indent }))
+                doc.Save(w);
+        }
+
         private const string Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 
         /// <summary>
@@ -81,6 +89,17 @@ namespace Utility
         /// <summary>The host's database connection string; the stand-in host sets it.</summary>
         public static string ConnectionString { get; set; } = "Data Source=queue.db3";
 
+        public static int StrToInt(string text, int defaultValue)
+        {
+            return int.TryParse(text, out int value) ? value : defaultValue;
+        }
+
+        /// <summary>The RSA public key of the certificate file at the path.</summary>
+        public static System.Security.Cryptography.RSACryptoServiceProvider GetCryptoProvider(string certificatePath)
+        {
+            return (System.Security.Cryptography.RSACryptoServiceProvider)new System.Security.Cryptography.X509Certificates.X509Certificate2(certificatePath).PublicKey.Key;
+        }
+
         public static bool IsNumeric(string text)
         {
             return double.TryParse(text, out _);
@@ -118,6 +137,22 @@ namespace Utility
         public static byte[] EncodeAsBinary(string filePath)
         {
             return File.ReadAllBytes(filePath);
+        }
+    }
+
+    /// <summary>The host's hexadecimal form of ids: each UTF-8 byte as two upper-case hex digits.</summary>
+    public static class StringExtensions
+    {
+        public static string StringToHex(this string s)
+        {
+            return BitConverter.ToString(Encoding.UTF8.GetBytes(s ?? string.Empty)).Replace("-", string.Empty);
+        }
+
+        public static string esa2string(this string s)
+        {
+            var bytes = new byte[s.Length / 2];
+            for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(s.Substring(2 * i, 2), 16);
+            return Encoding.UTF8.GetString(bytes);
         }
     }
 

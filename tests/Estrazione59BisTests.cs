@@ -160,7 +160,7 @@ namespace LACN.Tests
             Assert.Equal("SAT59BIS", p["Servizio"]);
             Assert.Equal("pw", p["password"]);
             Assert.True(File.Exists(p["file_di_metadati"]));
-            Assert.Equal("MED1", p["Titolare_flusso"]);
+            Assert.Equal(host.User.IdMw.IdEsa, p["Titolare_flusso"]);
         }
     }
 }

@@ -976,13 +976,13 @@ public class SendToMefManager : IDisposable
             if (cred.Password.ToLower() == "cns_mode" && authCert == null)
             {
                 Millennium.Security.SmartcardLibrary.SmartcardManager managerSC = Millennium.Security.SmartcardLibrary.SmartcardManager.GetManager();
-                if (DAO.Millewin.CNS.LettoreSmartCardAssente(managerSC))
+                if (CNS.LettoreSmartCardAssente(managerSC))
                     throw new Exception("Lettore di Smart Card assente. Riconnetterlo e riavviare l'applicazione.");
 
-                if (DAO.Millewin.CNS.SmartCardAssente(managerSC))
+                if (CNS.SmartCardAssente(managerSC))
                     throw new Exception("CNS assente o non inserita correttamente.");
                 string pinSmartCard = string.Empty;
-                authCert = DAO.Millewin.CNS.ImpostaCertificatoSogei(millewin.User.CodiceFiscale, ref pinSmartCard);
+                authCert = CNS.ImpostaCertificatoSogei(millewin.User.CodiceFiscale, ref pinSmartCard);
             }
 
             if (cred.Password.ToLower() == "cns_mode")
@@ -1190,7 +1190,7 @@ public class SendToMefManager : IDisposable
 				string baseFilePath = Path.Combine(pathSave, "XML_SOGEI.xml");
 				doc.Save(baseFilePath);
                 string filePath = System.IO.Path.Combine(pathSave, NOME_FILE_ALLEGATO); ;
-                Utility.Zip.ZipFile(baseFilePath, filePath, false);
+                Zip.ZipFile(baseFilePath, filePath, false);
 				return filePath;
 			}
         }
@@ -1277,7 +1277,7 @@ public class SendToMefManager : IDisposable
 				string baseFilePath = Path.Combine(pathSave, "XML_SOGEI.xml");
 				doc.Save(baseFilePath);
                 string filePath = System.IO.Path.Combine(pathSave, NOME_FILE_ALLEGATO); ;
-                Utility.Zip.ZipFile(baseFilePath, filePath, false);
+                Zip.ZipFile(baseFilePath, filePath, false);
 				return filePath;
 			}
 		}
@@ -1401,7 +1401,7 @@ public class SendToMefManager : IDisposable
 				string baseFilePath = Path.Combine(pathSave, "XML_SOGEI.xml");
 				doc.Save(baseFilePath);
                 string filePath = System.IO.Path.Combine(pathSave, NOME_FILE_ALLEGATO); ;
-                Utility.Zip.ZipFile(baseFilePath, filePath, false);
+                Zip.ZipFile(baseFilePath, filePath, false);
                 return filePath;
 			}
 		}
@@ -1498,7 +1498,7 @@ public class SendToMefManager : IDisposable
 				string baseFilePath = Path.Combine(pathSave, "XML_SOGEI.xml");
 				doc.Save(baseFilePath);
                 string filePath = System.IO.Path.Combine(pathSave, NOME_FILE_ALLEGATO); ;
-                Utility.Zip.ZipFile(baseFilePath, filePath, false);
+                Zip.ZipFile(baseFilePath, filePath, false);
                 return filePath;
 			}
 		}
@@ -1536,7 +1536,7 @@ public class SendToMefManager : IDisposable
 			}
 			
 			string filePath = Path.Combine(pathSave, NOME_FILE_ALLEGATO);
-            Utility.Zip.ZipFile(path, filePath, false);
+            Zip.ZipFile(path, filePath, false);
 			
 			return filePath;
         }
@@ -1551,7 +1551,7 @@ public class SendToMefManager : IDisposable
 			}
 			
 			string filePath = Path.Combine(pathSave, NOME_FILE_ALLEGATO_VDA);
-            Utility.Zip.ZipFile(path, filePath, false);
+            Zip.ZipFile(path, filePath, false);
 			
 			return filePath;
         }
@@ -1652,7 +1652,7 @@ public class SendToMefManager : IDisposable
 				string baseFilePath = Path.Combine(pathSave, "XML_SOGEI.xml");
 				doc.Save(baseFilePath);
                 string filePath = System.IO.Path.Combine(pathSave, NOME_FILE_ALLEGATO_VDA); ;
-                Utility.Zip.ZipFile(baseFilePath, filePath, false);
+                Zip.ZipFile(baseFilePath, filePath, false);
                 return filePath;
 			}
 		}
@@ -1716,12 +1716,12 @@ public class SendToMefManager : IDisposable
                 if (cred.Password.ToLower() == "cns_mode")
                 {
                     Millennium.Security.SmartcardLibrary.SmartcardManager mana = Millennium.Security.SmartcardLibrary.SmartcardManager.GetManager();
-                    if (DAO.Millewin.CNS.LettoreSmartCardAssente(mana))
+                    if (CNS.LettoreSmartCardAssente(mana))
                         throw new Exception("Lettore di Smart Card assente. Riconnetterlo e riavviare l'applicazione.");
 
-                    if (DAO.Millewin.CNS.SmartCardAssente(mana))
+                    if (CNS.SmartCardAssente(mana))
                         throw new Exception("CNS assente o non inserita correttamente.");
-                    authCert = DAO.Millewin.CNS.ImpostaCertificatoSogei(millewin.User.CodiceFiscale, ref PinSmartCard);
+                    authCert = CNS.ImpostaCertificatoSogei(millewin.User.CodiceFiscale, ref PinSmartCard);
                     response = HttpSendHelper.SendWithCertificate(URL_INVIO, authCert, PROXY_URL, PROXY_USER, PROXY_PWD, "text/xml; charset=utf-8", "visualizzaElencoStatoRicette", payload, 120000);
                 }
                 else
@@ -1938,12 +1938,12 @@ public class SendToMefManager : IDisposable
                 if (cred.Password.ToLower() == "cns_mode")
                 {
                     Millennium.Security.SmartcardLibrary.SmartcardManager mana = Millennium.Security.SmartcardLibrary.SmartcardManager.GetManager();
-                    if (DAO.Millewin.CNS.LettoreSmartCardAssente(mana))
+                    if (CNS.LettoreSmartCardAssente(mana))
                         throw new Exception("Lettore di Smart Card assente. Riconnetterlo e riavviare l'applicazione.");
 
-                    if (DAO.Millewin.CNS.SmartCardAssente(mana))
+                    if (CNS.SmartCardAssente(mana))
                         throw new Exception("CNS assente o non inserita correttamente.");
-                    authCert = DAO.Millewin.CNS.ImpostaCertificatoSogei(millewin.User.CodiceFiscale, ref PinSmartCard);
+                    authCert = CNS.ImpostaCertificatoSogei(millewin.User.CodiceFiscale, ref PinSmartCard);
                     response = HttpSendHelper.SendWithCertificate(URL_INVIO, authCert, PROXY_URL, PROXY_USER, PROXY_PWD, "text/xml; charset=utf-8", "visualizzaElencoStatoInvii", payload, 120000);
                 }
                 else

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using Eu.Dedalus.MilleCommons.Utility;
-using Millewin.Contract;
 using Logger;
 
 namespace App.Reporting.Xml
