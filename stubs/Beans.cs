@@ -191,8 +191,8 @@ namespace Beans
         public DateTime? DataRilascio { get; set; }
         public DateTime? DataScadenza { get; set; }
         public IIdMw IdPazienteMw { get; set; }
+        /// <summary>"B" active, "b" no longer active.</summary>
         public string Sigla { get; set; }
-        public bool Attiva { get; set; } = true;
     }
 
     public class PazienteEsenteReddito

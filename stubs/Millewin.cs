@@ -262,7 +262,7 @@ namespace Millennium.Millewin.Contract
             {
                 Paziente p = Find(e.IdPazienteMw.IdStr);
                 if (p == null || p.Titolare != idUtente) return false;
-                foreach (Esenzione held in p.Esenzioni.Where(h => h.Codice == e.Codice && h.Attiva)) held.Attiva = false;
+                foreach (Esenzione held in p.Esenzioni.Where(h => h.Codice == e.Codice && h.Sigla == "B")) held.Sigla = "b";
             }
             return true;
         }
@@ -280,10 +280,11 @@ namespace Millennium.Millewin.Contract
             (Find(idPaziente) ?? throw new ArgumentException("Paziente " + idPaziente + " non trovato")).Avvisi.Add(testo);
         }
 
-        /// <summary>Stores the exemption on its patient, in place of the held one with the same code and start.</summary>
+        /// <summary>Stores the exemption on its patient (a held one is updated in place), referring to the patient by its own id.</summary>
         public void SalvaEsenzione(Esenzione esenzione)
         {
             Paziente p = Find(esenzione.IdPazienteMw.IdStr) ?? throw new ArgumentException("Paziente non trovato");
+            esenzione.IdPazienteMw = p.IdMw;
             if (!p.Esenzioni.Contains(esenzione)) p.Esenzioni.Add(esenzione);
         }
 
@@ -294,7 +295,7 @@ namespace Millennium.Millewin.Contract
 
         public string GetIdPazienteByCodiceFiscaleAndTitolare(string codiceFiscale, IdMwUser titolare)
         {
-            return BackEnd.Pazienti.FirstOrDefault(p => p.CodiceFiscale == codiceFiscale && p.Titolare == titolare.IdStr)?.IdMw.IdStr;
+            return BackEnd.Pazienti.FirstOrDefault(p => p.CodiceFiscale == codiceFiscale && p.Titolare == titolare.IdStr)?.IdMw.IdEsa;
         }
 
         public void InserisciCertificatoConAllegato(string idPaziente, string tipoReferto, string idCertificato, string testo, string allegato,
