@@ -173,8 +173,8 @@ namespace Beans
         public IIdMw IdPazienteMw { get; set; }
         public DateTime Data { get; set; }
         /// <summary>The scanned barcodes (Bar1 + Bar2, 15 characters), when printed on a pre-numbered form.</summary>
-        public string IdAggiuntivo { get; set; }
-        public string Commento { get; set; }
+        public string IdAggiuntivo { get; set; } = "";
+        public string Commento { get; set; } = "";
         /// <summary>The prescriber, for GetImpegnativeByPrescriptorId.</summary>
         public string IdPrescrittore { get; set; }
         public bool Scansionata { get; set; }

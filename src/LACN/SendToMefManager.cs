@@ -61,6 +61,7 @@ public class SendToMefManager : IDisposable
 				if (!"delete".Equals(impeg_t.Id.ToLower()))
 				{
 					ImpegnativaMef impeg_m = new ImpegnativaMef();
+					impeg_m.Impegnativa = impeg_t;
 					impeg_m.Id = impeg_t.Id.StringToHex();
 					impeg_m.IdPaziente = impeg_t.IdPazienteMw.IdEsa;
 					Paziente paziente = millewin.GetPaziente(impeg_m.IdPaziente);
@@ -2201,6 +2202,7 @@ public class SendToMefManager : IDisposable
 				bc.Bar2 = check.Substring(5);
 				throw new Exception("Impegnativa già associata al barcode " + bc.Bar1 + "/" + bc.Bar2);
 			}
+			millewin.SetExtendedImpegnativa(idmW, IdRicetta, "BAR1BAR2", Bar1 + Bar2);
 		}
 
 		public List<ImpegnativaMef> GetImpegnativeByPresciptorId(DateTime DataInizio, DateTime DataFine, bool NonVisPrescrInviate, bool SoloPrescrScan)
