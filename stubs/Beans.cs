@@ -250,57 +250,6 @@ namespace Beans
         public string Entry { get; set; }
         public Stream PromemmoriaStream { get; set; }
     }
-
-    public class PDTA
-    {
-        public string Bmi { get; set; }
-        public DateTime? DateBmi { get; set; }
-        public bool RegAbitudineFumo { get; set; }
-        public DateTime? DateFumo { get; set; }
-        public bool RegConsumoAlcool { get; set; }
-        public DateTime? DateAlcool { get; set; }
-        public bool RegAttivitaFisica { get; set; }
-        public DateTime? DateAttivitaFisica { get; set; }
-        public string RegCounsellingTabagismo { get; set; }
-        public string RegCounsellingAlcool { get; set; }
-        public string RegMCV10Anni { get; set; }
-        public DateTime? DateMCV10Anni { get; set; }
-        public IEnumerable<DiabetePDTA> ListDiabete { get; set; }
-        public IEnumerable<BPCOpdta> ListBPCO { get; set; }
-    }
-
-    public class DiabetePDTA
-    {
-        public string RegICDIXdiabete { get; set; }
-        public DateTime? DataDiagnosi { get; set; }
-        public string RegSenPressoria { get; set; }
-        public string RegGlicata { get; set; }
-        public DateTime? DataRegGlicata { get; set; }
-        public bool RegPao { get; set; }
-        public DateTime? DataRegPao { get; set; }
-        public string RegCreatinina { get; set; }
-        public DateTime? DataRegCreatinina { get; set; }
-        public string RegMicroAlbuminuria { get; set; }
-        public DateTime? DataRegMicroAlbuminuria { get; set; }
-        public string RegColesteroloLDL { get; set; }
-        public DateTime? DataRegColesteroloLDL { get; set; }
-        public string RegFundus { get; set; }
-        public DateTime? DataFundus { get; set; }
-    }
-
-    public class BPCOpdta
-    {
-        public string RegICDIXbpco { get; set; }
-        public DateTime? DataDiagnosi { get; set; }
-        public string Per100FEV1 { get; set; }
-        public DateTime? DataSpirometria { get; set; }
-        public string RegStadioAgenas { get; set; }
-        public DateTime? DataRegStadio { get; set; }
-        public bool VaccInfluenza { get; set; }
-        public DateTime? DataVaccinoInfluenza { get; set; }
-        public bool BroncoDilatatoreATCR03 { get; set; }
-        public DateTime? DataATCR03 { get; set; }
-    }
 }
 
 namespace Beans.Beans

@@ -4,7 +4,8 @@ using System.Collections.Generic;
 
 namespace Beans
 {
-    public class PDTA3
+    /// <summary>The values every PDTA generation records.</summary>
+    public class PdtaValori
     {
         public string Bmi { get; set; }
         public DateTime? DateBmi { get; set; }
@@ -16,10 +17,25 @@ namespace Beans
         public DateTime? DateAttivitaFisica { get; set; }
         public string RegCounsellingTabagismo { get; set; }
         public string RegCounsellingAlcool { get; set; }
-        public string RegCounselingAlimentazione { get; set; }
-        public string RegCounselingAttfisica { get; set; }
         public string RegMCV10Anni { get; set; }
         public DateTime? DateMCV10Anni { get; set; }
+    }
+
+    public class PDTA : PdtaValori
+    {
+
+        public IEnumerable<DiabetePDTA> ListDiabete { get; set; } = new List<DiabetePDTA>();
+        public IEnumerable<BPCOpdta> ListBPCO { get; set; } = new List<BPCOpdta>();
+    }
+
+    public class PdtaValoriCounseling : PdtaValori
+    {
+        public string RegCounselingAlimentazione { get; set; }
+        public string RegCounselingAttfisica { get; set; }
+    }
+
+    public class PDTA3 : PdtaValoriCounseling
+    {
         public bool VaccAntInfluenzale { get; set; }
         public DateTime? DataVaccinoInfluenza { get; set; }
         public bool VitaminaD { get; set; }
@@ -29,26 +45,70 @@ namespace Beans
         public IEnumerable<TaoPdta> TaoNaoList { get; set; } = new List<TaoPdta>();
     }
 
-    public class PDTA15
+    public class PDTA15 : PdtaValoriCounseling
     {
-        public string Bmi { get; set; }
-        public DateTime? DateBmi { get; set; }
-        public bool RegAbitudineFumo { get; set; }
-        public DateTime? DateFumo { get; set; }
-        public bool RegConsumoAlcool { get; set; }
-        public DateTime? DateAlcool { get; set; }
-        public bool RegAttivitaFisica { get; set; }
-        public DateTime? DateAttivitaFisica { get; set; }
-        public string RegCounsellingTabagismo { get; set; }
-        public string RegCounsellingAlcool { get; set; }
-        public string RegCounselingAlimentazione { get; set; }
-        public string RegCounselingAttfisica { get; set; }
-        public string RegMCV10Anni { get; set; }
-        public DateTime? DateMCV10Anni { get; set; }
+
         public IEnumerable<TaoPdta> TaoList { get; set; } = new List<TaoPdta>();
         public IEnumerable<DiabetePDTA15> DiabeteList { get; set; } = new List<DiabetePDTA15>();
         public IEnumerable<BPCOpdta15> BpcoList { get; set; } = new List<BPCOpdta15>();
         public IEnumerable<SCOMPpdta> ScompensoList { get; set; } = new List<SCOMPpdta>();
+    }
+
+    public class DiabetePDTA
+    {
+        public string RegICDIXdiabete { get; set; }
+        public DateTime? DataDiagnosi { get; set; }
+        public string RegSenPressoria { get; set; }
+        public string RegGlicata { get; set; }
+        public DateTime? DataRegGlicata { get; set; }
+        public bool RegPao { get; set; }
+        public DateTime? DataRegPao { get; set; }
+        public string RegCreatinina { get; set; }
+        public DateTime? DataRegCreatinina { get; set; }
+        public string RegMicroAlbuminuria { get; set; }
+        public DateTime? DataRegMicroAlbuminuria { get; set; }
+        public string RegColesteroloLDL { get; set; }
+        public DateTime? DataRegColesteroloLDL { get; set; }
+        public string RegFundus { get; set; }
+        public DateTime? DataFundus { get; set; }
+    }
+
+    public class DiabetePDTA15 : DiabetePDTA
+    {
+        public string RegPAOmin { get; set; }
+        public string RegPAOmax { get; set; }
+        public string RegGlicemia { get; set; }
+        public DateTime? DateRegGlicemia { get; set; }
+        public bool RegUrine { get; set; }
+        public DateTime? DateRegUrine { get; set; }
+        public string RegColesteroloTOT { get; set; }
+        public DateTime? DataRegColesteroloTot { get; set; }
+        public string RegColesteroloHDL { get; set; }
+        public DateTime? DataRegHDL { get; set; }
+        public string RegTrigliceridi { get; set; }
+        public DateTime? DataRegTrigliceridi { get; set; }
+    }
+
+    public class BPCOpdta
+    {
+        public string RegICDIXbpco { get; set; }
+        public DateTime? DataDiagnosi { get; set; }
+        public string Per100FEV1 { get; set; }
+        public DateTime? DataSpirometria { get; set; }
+        public string RegStadioAgenas { get; set; }
+        public DateTime? DataRegStadio { get; set; }
+        public bool VaccInfluenza { get; set; }
+        public DateTime? DataVaccinoInfluenza { get; set; }
+        public bool BroncoDilatatoreATCR03 { get; set; }
+        public DateTime? DataATCR03 { get; set; }
+    }
+
+    public class BPCOpdta15 : BPCOpdta
+    {
+        public string RegSaturazione { get; set; }
+        public DateTime? DataRegSaturazione { get; set; }
+        public string RegMRC { get; set; }
+        public DateTime? DataRegMRC { get; set; }
     }
 
     public class TaoPdta
@@ -61,51 +121,6 @@ namespace Beans
         public Dictionary<string, int> CoperturaTerapeuticaB01AA03 { get; set; }
         public Dictionary<string, int> CoperturaTerapeuticaB01AE07 { get; set; }
         public Dictionary<string, int> CoperturaTerapeuticaB01AF01 { get; set; }
-    }
-
-    public class DiabetePDTA15
-    {
-        public string RegICDIXdiabete { get; set; }
-        public DateTime? DataDiagnosi { get; set; }
-        public string RegGlicata { get; set; }
-        public DateTime? DataRegGlicata { get; set; }
-        public string RegPAOmin { get; set; }
-        public string RegPAOmax { get; set; }
-        public DateTime? DataRegPao { get; set; }
-        public string RegGlicemia { get; set; }
-        public DateTime? DateRegGlicemia { get; set; }
-        public bool RegUrine { get; set; }
-        public DateTime? DateRegUrine { get; set; }
-        public string RegCreatinina { get; set; }
-        public DateTime? DataRegCreatinina { get; set; }
-        public string RegMicroAlbuminuria { get; set; }
-        public DateTime? DataRegMicroAlbuminuria { get; set; }
-        public string RegColesteroloTOT { get; set; }
-        public DateTime? DataRegColesteroloTot { get; set; }
-        public string RegColesteroloLDL { get; set; }
-        public DateTime? DataRegColesteroloLDL { get; set; }
-        public string RegColesteroloHDL { get; set; }
-        public DateTime? DataRegHDL { get; set; }
-        public string RegTrigliceridi { get; set; }
-        public DateTime? DataRegTrigliceridi { get; set; }
-        public string RegFundus { get; set; }
-        public DateTime? DataFundus { get; set; }
-    }
-
-    public class BPCOpdta15
-    {
-        public string RegICDIXbpco { get; set; }
-        public DateTime? DataDiagnosi { get; set; }
-        public string Per100FEV1 { get; set; }
-        public DateTime? DataSpirometria { get; set; }
-        public string RegStadioAgenas { get; set; }
-        public DateTime? DataRegStadio { get; set; }
-        public bool VaccInfluenza { get; set; }
-        public DateTime? DataVaccinoInfluenza { get; set; }
-        public string RegSaturazione { get; set; }
-        public DateTime? DataRegSaturazione { get; set; }
-        public string RegMRC { get; set; }
-        public DateTime? DataRegMRC { get; set; }
     }
 
     public class SCOMPpdta

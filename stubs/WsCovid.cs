@@ -65,16 +65,22 @@ namespace LACN.WsCovidInserimento
         }
     }
 
-    [System.Web.Services.WebServiceBinding(Name = "inserimentoTestSierologico")]
-    public class inserimentoTestSierologico : SoapHttpClientProtocol
+    /// <summary>The generated clients' common part: the credentials they are built with.</summary>
+    public abstract class CovidClient : SoapHttpClientProtocol
     {
-        private readonly string username, password;
+        protected readonly string username, password;
 
-        public inserimentoTestSierologico(string username, string password)
+        protected CovidClient(string username, string password)
         {
             this.username = username;
             this.password = password;
         }
+    }
+
+    [System.Web.Services.WebServiceBinding(Name = "inserimentoTestSierologico")]
+    public class inserimentoTestSierologico : CovidClient
+    {
+        public inserimentoTestSierologico(string username, string password) : base(username, password) { }
 
         public InserimentoTestSierologicoRicevuta CallinserimentoTestSierologico(InserimentoTestSierologicoRichiesta req)
         {
@@ -117,15 +123,9 @@ namespace LACN.WsCovidCancellazione
     }
 
     [System.Web.Services.WebServiceBinding(Name = "cancellazioneTestSierologico")]
-    public class cancellazioneTestSierologico : SoapHttpClientProtocol
+    public class cancellazioneTestSierologico : CovidClient
     {
-        private readonly string username, password;
-
-        public cancellazioneTestSierologico(string username, string password)
-        {
-            this.username = username;
-            this.password = password;
-        }
+        public cancellazioneTestSierologico(string username, string password) : base(username, password) { }
 
         public CancellazioneTestSierologicoRicevuta CallcancellazioneTestSierologico(CancellazioneTestSierologicoRichiesta req)
         {
@@ -174,15 +174,9 @@ namespace LACN.WsCovidElenco
     }
 
     [System.Web.Services.WebServiceBinding(Name = "elencoTestSierologici")]
-    public class elencoTestSierologici : SoapHttpClientProtocol
+    public class elencoTestSierologici : CovidClient
     {
-        private readonly string username, password;
-
-        public elencoTestSierologici(string username, string password)
-        {
-            this.username = username;
-            this.password = password;
-        }
+        public elencoTestSierologici(string username, string password) : base(username, password) { }
 
         public ElencoTestSierologiciRisposta CallelencoTestSierologici(ElencoTestSierologiciRichiesta req)
         {
