@@ -9,7 +9,7 @@ namespace LACN
 {
     /// <summary>
     /// Builds the activity report as an XmlDocument. For each patient it adds admissions, then
-    /// visits, then ppip entries, in that order. Admissions and visits use the XmlManager106
+    /// visits, then ppip entries, in that order. Admissions and visits use the XmlManager112
     /// builders; ppip entries use this class's own code table.
     /// </summary>
     public class XmlManager109 : IXmlManager
