@@ -1,4 +1,4 @@
-// Stand-ins for the national prescription services: the upload service and its generated SOAP
+// Stand-ins for the national prescription services: the upload service (sends and cancellations) and its generated SOAP
 // client (LACN.InvioMefServiceReference), the Aosta Valley upload client
 // (LACN.VDASendToMefServiceReference), both in process, and a loopback HTTP server (127.0.0.1 only)
 // that answers the SOAP calls the library builds by hand: the outcome of each prescription, the
@@ -25,6 +25,8 @@ namespace Sogei
         public string Bar1 { get; set; }
         public string Bar2 { get; set; }
         public string CodiceFiscalePaziente { get; set; }
+        /// <summary>The protocol of the upload that cancelled it, null while it stands.</summary>
+        public string AnnullataCon { get; set; }
         public List<KeyValuePair<string, string>> Errori { get; } = new List<KeyValuePair<string, string>>();
     }
 
@@ -39,6 +41,13 @@ namespace Sogei
         public string Stato => Ricette.All(r => r.Errori.Count == 0) ? "2" : Ricette.All(r => r.Errori.Count > 0) ? "5" : "4";
     }
 
+    /// <summary>An upload the service refuses as a whole, with its outcome code.</summary>
+    public class Rifiuto : Exception
+    {
+        public string Codice { get; }
+        public Rifiuto(string codice, string descrizione) : base(descrizione) { Codice = codice; }
+    }
+
     /// <summary>The uploads the national prescription service keeps.</summary>
     public static class MefStore
     {
@@ -47,7 +56,8 @@ namespace Sogei
 
         private static XmlNode Child(XmlNode n, string name) => n.SelectSingleNode("*[local-name()='" + name + "']");
 
-        /// <summary>Reads the zipped upload, checks the PIN and each prescription, keeps it and returns its protocol.</summary>
+        /// <summary>Reads the zipped upload, checks the PIN and each prescription, cancels the sent ones it names
+        /// (or refuses it when one is not found), keeps it and returns its protocol.</summary>
         internal static string Ricevi(byte[] zip, string medicoAutenticato, bool checkPin)
         {
             var doc = new XmlDocument();
@@ -62,9 +72,18 @@ namespace Sogei
                 return null;
             }
             var ricette = doc.DocumentElement.SelectNodes("*[local-name()='RicettaI']").Cast<XmlNode>().ToList();
-            string medico = ricette.Select(r => Child(r, "Ricetta2")?.InnerText).FirstOrDefault();
+            var annullamenti = doc.DocumentElement.SelectNodes("*[local-name()='RicettaC']").Cast<XmlNode>().ToList();
+            string medico = ricette.Concat(annullamenti).Select(r => Child(r, "Ricetta2")?.InnerText).FirstOrDefault();
             if (medicoAutenticato != null && medico != medicoAutenticato) throw NationalService.Fault("Utente non valido per il medico prescrittore");
             if (checkPin) NationalService.CheckPin(medico, Child(Child(doc.DocumentElement, "Testata"), "PinCode")?.InnerText);
+            var annullate = new List<RicettaRicevuta>();
+            foreach (XmlNode c in annullamenti)
+            {
+                string protocollo = Child(c, "ProtocolloSAC")?.InnerText, bar1 = Child(c, "Bar1")?.InnerText, bar2 = Child(c, "Bar2")?.InnerText;
+                annullate.Add(Invii.Where(i => i.Medico == medico && i.Protocollo == protocollo).SelectMany(i => i.Ricette)
+                    .FirstOrDefault(x => x.Bar1 == bar1 && x.Bar2 == bar2 && x.Errori.Count == 0 && x.AnnullataCon == null)
+                    ?? throw new Rifiuto("002", "Ricetta " + bar1 + bar2 + " non presente nell'invio " + protocollo));
+            }
             var invio = new Invio { Protocollo = DateTime.Now.ToString("yyyyMMdd") + (next++).ToString("D9"), Medico = medico, DataInvio = DateTime.Now };
             foreach (XmlNode r in ricette)
             {
@@ -80,6 +99,7 @@ namespace Sogei
                     ricetta.Errori.Add(new KeyValuePair<string, string>("2001", "Codice fiscale assistito non valido"));
                 invio.Ricette.Add(ricetta);
             }
+            foreach (RicettaRicevuta r in annullate) r.AnnullataCon = invio.Protocollo;
             lock (Invii) Invii.Add(invio);
             return invio.Protocollo;
         }
@@ -203,7 +223,8 @@ namespace Sogei
                     foreach (RicettaRicevuta r in i.Ricette)
                         sb.Append("<ElencoEsitoRicetteRecord><codRicetta>" + E(r.Bar1 + r.Bar2) + "</codRicetta><dataAccoglienza>" + (r.Errori.Count == 0 ? i.DataInvio.ToString("yyyy-MM-ddTHH:mm:ss") : "")
                             + "</dataAccoglienza><protocolloSac>" + i.Protocollo + "</protocolloSac><errori>"
-                            + string.Concat(r.Errori.Select(e => "<Errore><codice>" + e.Key + "</codice><descrizione>" + E(e.Value) + "</descrizione></Errore>")) + "</errori></ElencoEsitoRicetteRecord>");
+                            + string.Concat(r.Errori.Select(e => "<Errore><codice>" + e.Key + "</codice><descrizione>" + E(e.Value) + "</descrizione></Errore>"))
+                            + (r.AnnullataCon == null ? "" : "<Errore><codice>A000</codice><descrizione>Ricetta annullata con protocollo " + r.AnnullataCon + "</descrizione></Errore>") + "</errori></ElencoEsitoRicetteRecord>");
                 return Envelope("http://elencoanaliticoesitoricette.ejb.auxservices.mir.sanita.finanze.it", operation,
                     (invii.Count == 0 ? Messaggio("I001", "Nessuna ricetta trovata") : Messaggio("I000", "Operazione eseguita"))
                     + "<elencoEsitoRicetteRecords>" + sb + "</elencoEsitoRicetteRecords>");
@@ -258,7 +279,9 @@ namespace LACN.InvioMefServiceReference
         public RicevutaSAC inviaFileSanita(ParametriInvio parametri, byte[] allegato)
         {
             string medico = Sogei.NationalService.Authenticate(Username, Password, ClientCertificates, null);
-            string protocollo = Sogei.MefStore.Ricevi(allegato, medico, true);
+            string protocollo;
+            try { protocollo = Sogei.MefStore.Ricevi(allegato, medico, true); }
+            catch (Sogei.Rifiuto r) { return new RicevutaSAC { codiceEsito = r.Codice, descrizioneEsito = r.Message }; }
             return protocollo == null
                 ? new RicevutaSAC { codiceEsito = "001", descrizioneEsito = "File allegato " + parametri.nomeFileAllegato + " non leggibile" }
                 : new RicevutaSAC { codiceEsito = "000", descrizioneEsito = "File acquisito", protocolloSAC = protocollo };

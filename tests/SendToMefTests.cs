@@ -120,6 +120,8 @@ namespace LACN.Tests
             string ok = m.SendToMefDirect(new ePrescription { Data = xml, IdPaziente = "P1", IdPrescription = "R1" }, cred);
             Assert.StartsWith("OK|", ok);
             Assert.Equal(ok.Substring(3), Extended("R1", "XDIMP"));
+            // Once sent, the prescription is not prepared again.
+            Assert.Equal("", m.PrepareForSendToMef("P1", "R1", "1234567890"));
 
             string ko = m.SendToMefDirect(new ePrescription { Data = "non xml", IdPaziente = "P2", IdPrescription = "R2" }, cred);
             Assert.Equal("KO|File allegato SOGEI_MW.zip non leggibile", ko);
@@ -128,18 +130,25 @@ namespace LACN.Tests
         }
 
         [Fact]
-        public void PreparesTheCancellation()
+        public void CancelsASentPrescription()
         {
-            string xml = new SendToMefManager(host).PrepareForSendDeleteToMef("050019876543210", "PROT9", "1234567890");
+            var m = new SendToMefManager(host);
             var doc = new XmlDocument();
-            doc.LoadXml(xml);
-            var ns = new XmlNamespaceManager(doc.NameTable);
-            ns.AddNamespace("r", "http://ricettamir.xsd.mirsac.sanita.finanze.it");
-            Assert.Equal("PROT9", doc.SelectSingleNode("//r:RicettaC/r:ProtocolloSAC", ns).InnerText);
-            Assert.Equal("05001", doc.SelectSingleNode("//r:RicettaC/r:Bar1", ns).InnerText);
-            Assert.Equal("9876543210", doc.SelectSingleNode("//r:RicettaC/r:Bar2", ns).InnerText);
-            Assert.Equal(Medico, doc.SelectSingleNode("//r:RicettaC/r:Ricetta2", ns).InnerText);
-            Assert.Equal("1234567890", NationalService.Decrypt(doc.SelectSingleNode("//r:Testata/r:PinCode", ns).InnerText));
+            doc.LoadXml(m.PrepareForSendToMef("P1", "R1", "1234567890"));
+            string barcode = doc.SelectSingleNode("//RicettaI/Bar1").InnerText + doc.SelectSingleNode("//RicettaI/Bar2").InnerText;
+            string inviata = m.SendToMefDirect(new ePrescription { Data = doc.OuterXml, IdPaziente = "P1", IdPrescription = "R1" }, cred).Substring(3);
+
+            string annullamento = m.PrepareForSendDeleteToMef(barcode, inviata, "1234567890");
+            string ok = m.SendToMefDirect(new ePrescription { Data = annullamento, IdPaziente = "P1", IdPrescription = "R1" }, cred);
+            Assert.StartsWith("OK|", ok);
+            ErroreEsito stato = m.GetEsitoInvii(DateTime.Today, DateTime.Today, inviata, cred).Single().Errori.Single();
+            Assert.Equal("Ricetta annullata con protocollo " + ok.Substring(3), stato.Descrizione);
+
+            // Neither a prescription never sent under that protocol nor one already cancelled can be cancelled.
+            string mai = m.PrepareForSendDeleteToMef("050019876543210", inviata, "1234567890");
+            Assert.Equal("KO|Ricetta 050019876543210 non presente nell'invio " + inviata,
+                m.SendToMefDirect(new ePrescription { Data = mai, IdPaziente = "P2", IdPrescription = "R2" }, cred));
+            Assert.StartsWith("KO|", m.SendToMefDirect(new ePrescription { Data = annullamento, IdPaziente = "P1", IdPrescription = "R1" }, cred));
         }
 
         [Fact]

@@ -440,7 +440,7 @@ public class SendToMefManager : IDisposable
                         barc.Bar2 = barbar.Substring(5);
                     }
 
-                    if (string.IsNullOrEmpty(protocollo))
+                    if (string.IsNullOrEmpty(protocollo) && string.IsNullOrEmpty(millewin.GetExtendedImpegnativa(impm.IdPaziente, impm.Id, "XDIMP")))
                     {
 
 
@@ -555,7 +555,7 @@ public class SendToMefManager : IDisposable
 				barc.Bar2 = barbar.Substring(5);
 			}
 
-			if (!string.IsNullOrEmpty(protocollo))
+			if (!string.IsNullOrEmpty(protocollo) || !string.IsNullOrEmpty(millewin.GetExtendedImpegnativa(impeg_t.IdPazienteMw, impeg_t.Id, "XDIMP")))
 			{
 				return string.Empty;
 			}
@@ -655,7 +655,7 @@ public class SendToMefManager : IDisposable
                 barc.Bar2 = barbar.Substring(5);
             }
 
-            if (!string.IsNullOrEmpty(protocollo))
+            if (!string.IsNullOrEmpty(protocollo) || !string.IsNullOrEmpty(millewin.GetExtendedImpegnativa(impeg_t.IdPazienteMw, impeg_t.Id, "XDIMP")))
             {
                 return string.Empty;
             }
@@ -753,7 +753,7 @@ public class SendToMefManager : IDisposable
                 barc.Bar2 = barbar.Substring(5);
             }
 
-            if (!string.IsNullOrEmpty(protocollo))
+            if (!string.IsNullOrEmpty(protocollo) || !string.IsNullOrEmpty(millewin.GetExtendedImpegnativa(impeg_t.IdPazienteMw, impeg_t.Id, "XDIMP")))
             {
                 return string.Empty;
             }
