@@ -45,7 +45,7 @@ namespace LACN.GestorePasswordServiceReference
     [System.Web.Services.WebServiceBinding(Name = "GestorePasswordService")]
     public class GestorePasswordService : SoapHttpClientProtocol
     {
-        public const int GiorniValidita = 60;
+        public const int GiorniValidita = 59;
 
         public static List<Account> Accounts { get; } = new List<Account>();
 

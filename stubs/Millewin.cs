@@ -92,6 +92,8 @@ namespace Millennium.Millewin.Contract
         {
             // The host's dialogs log to the "AcnDialog" log4net repository, which it creates at start.
             Millennium.Log.LoggerManager.AddToLogger("AcnDialog", new System.IO.FileInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logCfg", "AcnDialog.log.xml")));
+            // The host's installation holds the "log" folder beside the program.
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log"));
             User = user;
             Globals.Millewin = this;
             Globals.User = user;

@@ -17,11 +17,6 @@ namespace Utility
             return Registry.LocalMachine;
         }
 
-        public static RegistryKey HKCU()
-        {
-            return Registry.CurrentUser;
-        }
-
         /// <summary>Reads a value as text; empty when the key or the value is not there.</summary>
         public static string RegistryGet(RegistryKey hive, string keyPath, string valueName)
         {
@@ -177,14 +172,11 @@ namespace Utility
         }
     }
 
-    /// <summary>The host's message box kept above every window; the stand-in writes the text to the trace and keeps it.</summary>
+    /// <summary>The host's message box kept above every window; the stand-in writes the text to the trace.</summary>
     public static class TopMostMessageBox
     {
-        public static string LastMessage { get; private set; }
-
         public static void Show(string message)
         {
-            LastMessage = message;
             Trace.WriteLine(message);
         }
     }

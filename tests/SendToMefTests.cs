@@ -39,7 +39,6 @@ namespace LACN.Tests
             host.SetOpzione(TipoOpzione.Globale, "mw_gate\\SOGEI_urltest_invio_telematico", "http://127.0.0.1:9/invio");
             host.SetOpzione(TipoOpzione.Globale, "mw_acn\\SOGEI_urltest_riepilogo_invio", server + "ElencoAnaliticoEsitoRicette");
             host.SetOpzione(TipoOpzione.Globale, "mw_acn\\SOGEI_urltest_stato_invii", server + "ElencoSinteticoStatoInvii");
-            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log"));
         }
 
         private void Add(string id, string paziente, DateTime data, string barcode, string descrizione, string minsan)
