@@ -1,5 +1,5 @@
-// Stand-ins for the national prescription services: the upload service (sends and cancellations) and its generated SOAP
-// client (LACN.InvioMefServiceReference), the Aosta Valley upload client
+// Stand-ins for the national prescription services: the upload service (sends and cancellations)
+// and its generated SOAP client (LACN.InvioMefServiceReference), the Aosta Valley upload client
 // (LACN.VDASendToMefServiceReference), both in process, and a loopback HTTP server (127.0.0.1 only)
 // that answers the SOAP calls the library builds by hand: the outcome of each prescription, the
 // summary of the uploads, the credential check and the legacy income-exemption list. All answer
