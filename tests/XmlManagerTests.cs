@@ -54,6 +54,20 @@ namespace LACN.Tests
         }
 
         [Fact]
+        public void ExtractionLayoutWritesAfternoonTimesAndPadsCodes()
+        {
+            var p = Patient();
+            p.Visite[0].DataEffettuazione = new DateTime(2024, 3, 6, 15, 30, 0);
+            p.ComuneNascitaCodiceIstat = "1146";
+            XmlDocument doc = new App.Reporting.Xml.XmlReportBuilder().CreateXml(Doctor("101"), new DateTime(2024, 3, 1, 14, 0, 0), new DateTime(2024, 3, 31, 23, 59, 59), new List<Assistito59Bis> { p });
+            Assert.Equal("20240301140000", Text(doc, "/extraction-med-2/periodo/start"));
+            Assert.Equal("20240331235959", Text(doc, "/extraction-med-2/periodo/end"));
+            Assert.Equal("001234", Text(doc, "//mediche/codregione-medico"));
+            Assert.Equal("20240306153000", Text(doc, "//assistito/visita/data"));
+            Assert.Equal("001146", Text(doc, "//luogo-di-nascita/codice-istat"));
+        }
+
+        [Fact]
         public void Asl118DecodesItsOwnCodesAnd0000176()
         {
             var m = new XmlManager118();

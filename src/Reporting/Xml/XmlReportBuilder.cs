@@ -33,10 +33,10 @@ namespace Reporting.Xml
             var trasmissioneContenuti = xDoc.CreateElement("MTPP");                 
             xDoc.DocumentElement.AppendChild(trasmissioneContenuti);
             var idMedico = xDoc.CreateElement("ID_MED");
-            // Left-pads the regional code with the prefix, then keeps the last six characters,
-            // e.g. "42" becomes "162242"; a code longer than six keeps only its last six digits.
-            string codice = "162295" + user.CodiceRegionale;
-            // Needs at least six characters, which the six-digit prefix always guarantees, so
+            // Left-pads the regional code with zeros, then keeps the last six characters,
+            // e.g. "42" becomes "000042"; a code longer than six keeps only its last six digits.
+            string codice = "000000" + user.CodiceRegionale;
+            // Needs at least six characters, which the six-digit padding always guarantees, so
             // Substring cannot go out of range.
             codice = codice.Substring(codice.Length - 6);
             idMedico.InnerText = codice;

@@ -22,20 +22,18 @@ namespace App.Reporting.Xml
             XmlElement dataExtraction = doc.CreateElement("data-extraction");
             // Uses the local clock at build time, not the reporting period, so two builds of the
             // same period differ in this element.
-            dataExtraction.InnerText = DateTime.Now.ToString("yyyyMMddhhmmss");
+            dataExtraction.InnerText = DateTime.Now.ToString("yyyyMMddHHmmss");
             doc.DocumentElement.AppendChild(dataExtraction);
 
             XmlElement periodoElement = doc.CreateElement("periodo");
             doc.DocumentElement.AppendChild(periodoElement);
 
             XmlElement start_elm = doc.CreateElement("start");
-            // The "hh" pattern is the 12-hour clock, so 14:05 and 02:05 both give "0205" in the
-            // hour and minute part and the text carries no AM/PM marker.
-            start_elm.InnerText = start.ToString("yyyyMMddhhmmss");
+            start_elm.InnerText = start.ToString("yyyyMMddHHmmss");
             periodoElement.AppendChild(start_elm);
 
             XmlElement end_elm = doc.CreateElement("end");
-            end_elm.InnerText = end.ToString("yyyyMMddhhmmss");
+            end_elm.InnerText = end.ToString("yyyyMMddHHmmss");
             periodoElement.AppendChild(end_elm);
 
             XmlElement regioneAsl_elm = doc.CreateElement("regione-asl");
@@ -49,9 +47,9 @@ namespace App.Reporting.Xml
             doc.DocumentElement.AppendChild(Mediche);
 
             // LA CODIFICA CONSENTE SOLO 6 caratteri
-            string cod_reg = "" + u.CodiceRegionale;
-            // Keeps only the last 6 characters, so "0012345678" becomes "345678". A value shorter
-            // than 6 characters, including null (which becomes ""), makes Substring throw.
+            string cod_reg = "000000" + u.CodiceRegionale;
+            // Left-pads with zeros and keeps the last 6 characters: "1234" becomes "001234",
+            // "0012345678" becomes "345678" and null gives "000000".
             cod_reg = cod_reg.Substring(cod_reg.Length - 6);
 
             XmlElement codRegioneMedico = doc.CreateElement("codregione-medico");
@@ -103,7 +101,7 @@ namespace App.Reporting.Xml
             XmlElement visita = doc.CreateElement("visita");
 
             XmlElement data_visita = doc.CreateElement("data");
-            data_visita.InnerText = v.DataEffettuazione.ToString("yyyyMMddhhmmss");
+            data_visita.InnerText = v.DataEffettuazione.ToString("yyyyMMddHHmmss");
             visita.AppendChild(data_visita);
 
             XmlElement tipologia = doc.CreateElement("tipologia");
@@ -143,7 +141,7 @@ namespace App.Reporting.Xml
             XmlElement ricovero = doc.CreateElement("ricovero");
 
             XmlElement data_ricovero = doc.CreateElement("data");
-            data_ricovero.InnerText = r.DataEffettuazione.ToString("yyyyMMddhhmmss");
+            data_ricovero.InnerText = r.DataEffettuazione.ToString("yyyyMMddHHmmss");
 
             ricovero.AppendChild(data_ricovero);
 
@@ -213,7 +211,7 @@ namespace App.Reporting.Xml
             XmlElement ppip = doc.CreateElement("ppip");
 
             XmlElement dataPpip = doc.CreateElement("data");
-            dataPpip.InnerText = p.DataEffettuazione.ToString("yyyyMMddhhmmss");
+            dataPpip.InnerText = p.DataEffettuazione.ToString("yyyyMMddHHmmss");
             ppip.AppendChild(dataPpip);
 
             XmlElement codiceppip = doc.CreateElement("codice-ppip");
@@ -426,8 +424,8 @@ namespace App.Reporting.Xml
             if (!string.IsNullOrEmpty(assistito.ComuneNascitaCodiceIstat))
             {
                 string istat_str = assistito.ComuneNascitaCodiceIstat;
-                istat_str = "0" + istat_str;
-                // Pads one zero and keeps the last 6 characters: "15146" becomes "015146", a
+                istat_str = "000000" + istat_str;
+                // Left-pads with zeros and keeps the last 6 characters: "1146" becomes "001146", a
                 // 6-digit "015146" stays "015146". A code longer than 6 characters is cut from the
                 // left.
                 istat_str = istat_str.Substring(istat_str.Length - 6);
