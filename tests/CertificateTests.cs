@@ -4,6 +4,7 @@ using System.Linq;
 using Beans;
 using IllnessCertificate;
 using Millennium.Millewin.Contract;
+using Millennium.Security.SmartcardLibrary;
 using Sogei;
 using Xunit;
 
@@ -170,12 +171,24 @@ namespace LACN.Tests
                     Assert.Equal("", data.Medico.PinCode);
                     Assert.Single(med.GetCertificateList(Lavoratore, new DateTime(2024, 3, 1), new DateTime(2024, 3, 31), ref pin));
 
+                    // As sending and listing, a reprint in region 060 does not stop at locked
+                    // credentials; it unlocks the smart card.
+                    host.BackEnd.CredenzialiTSBloccate = true;
+                    SmartcardManager.Readers.Add("Lettore USB");
+                    SmartcardManager.CardInserted = true;
+                    SmartcardManager.CardPin = pin = "4321";
+                    Assert.Equal(new DateTime(2024, 3, 4), med.GetCertificato(Lavoratore, data.Receipt.IdCertificato, ref pin).DataRilascio);
+                    host.BackEnd.CredenzialiTSBloccate = false;
+
                     File.WriteAllText(Path.Combine("cert", "FVG", Medico + ".pass"), "sbagliata");
                     Assert.StartsWith("Non è stato selezionato un certificato valido", Assert.Throws<Exception>(() => med.SendAndSave("P1", Data(DateTime.Today), TipoInvio.Stampa, false, ref pin)).Message);
                 }
                 finally
                 {
                     DAO.Millewin.PropertiesManager.Set("mw_gate", "FVG_accedi_senza_smartcard", null, "");
+                    SmartcardManager.Readers.Clear();
+                    SmartcardManager.CardInserted = false;
+                    File.Delete("SOGEI\\CNS_CERT\\" + Medico + "_aut.tmp");
                 }
             }
         }

@@ -71,6 +71,7 @@ namespace LACN.Tests
         /// <summary>
         /// Without a PIN from the caller the form asks for it. After the second wrong PIN the
         /// cached certificate choice is dropped and the card software is left the last attempt.
+        /// A right PIN starts the count again.
         /// </summary>
         [Fact]
         public void TwoWrongPinsAtTheFormDropTheCachedChoice()
@@ -78,13 +79,27 @@ namespace LACN.Tests
             SmartcardManager.Readers.Add("Lettore USB");
             SmartcardManager.CardInserted = true;
             using (new TestCertificate())
-            using (var person = new PinFormPerson("99999"))
             {
-                string pin = null;
-                CNS.ImpostaCertificatoSogei(Cf, ref pin);
-                Assert.Equal("ULTIMO_TENTATIVO", pin);
-                Assert.False(File.Exists(Cache));
-                Assert.Equal(3, person.Closed.Count);
+                using (var person = new PinFormPerson("99999"))
+                {
+                    string pin = null;
+                    CNS.ImpostaCertificatoSogei(Cf, ref pin);
+                    Assert.Equal("ULTIMO_TENTATIVO", pin);
+                    Assert.False(File.Exists(Cache));
+                    Assert.Equal(3, person.Closed.Count);
+                }
+                using (new PinFormPerson("12345"))
+                {
+                    string pin = null;
+                    CNS.ImpostaCertificatoSogei(Cf, ref pin);
+                    Assert.Equal("12345", pin);
+                }
+                using (var person = new PinFormPerson("99999"))
+                {
+                    string pin = null;
+                    CNS.ImpostaCertificatoSogei(Cf, ref pin);
+                    Assert.Equal(3, person.Closed.Count);
+                }
             }
         }
     }

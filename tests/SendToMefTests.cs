@@ -126,6 +126,11 @@ namespace LACN.Tests
             Assert.Equal("KO|File allegato SOGEI_MW.zip non leggibile", ko);
             var refused = Assert.Throws<ePrescriptionException>(() => m.SendToMefDirect(new ePrescription { Data = xml, IdPaziente = "P2", IdPrescription = "R2" }, new Credenziali { Username = "mrossi", Password = "no" }));
             Assert.Equal("KO|" + SendToMefManager.MSG_SERV_CRED_NOT_VALID, refused.Message);
+
+            // A prescription the host gives no barcode text gets a new barcode.
+            host.BackEnd.Impegnative.Single(i => i.Id == "R3").IdAggiuntivo = null;
+            doc.LoadXml(m.PrepareForSendToMef("P1", "R3", "1234567890"));
+            Assert.Equal("05001", doc.SelectSingleNode("/RicetteMIR/RicettaI/Bar1").InnerText);
         }
 
         [Fact]

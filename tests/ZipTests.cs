@@ -34,6 +34,7 @@ namespace LACN.Tests
             string file = Path.Combine(dir, "report.xml");
             File.WriteAllText(file, "<records/>");
             File.WriteAllText(Path.Combine(dir, "other.txt"), "not packed");
+            File.WriteAllText(Path.Combine(dir, "old-report.xml"), "not packed either");
             string zip = Path.Combine(dir, "out.zip");
             Zip.ZipFile(file, zip, false);
             Assert.Equal("<records/>", ReadEntry(zip, "report.xml"));
@@ -42,7 +43,7 @@ namespace LACN.Tests
 
             Zip.ZipFile(file, zip, "secret");
             using (var zf = new ICSharpCode.SharpZipLib.Zip.ZipFile(zip))
-                Assert.True(zf.GetEntry("report.xml").IsCrypted);
+                Assert.True(zf.GetEntry("report.xml").IsCrypted && zf.Count == 1);
             Assert.Equal("<records/>", ReadEntry(zip, "report.xml", "secret"));
         }
 

@@ -31,8 +31,8 @@ namespace LACN
 
 
         /// <summary>
-        /// Shared by every call and never reset in the shown code, so the count of wrong PINs
-        /// carries over between operators and later sessions.
+        /// Shared by every call; a PIN the card accepts sets it back to 1, as the card's own
+        /// counter is.
         /// </summary>
         private static int tentativoPin = 1;
         public static X509Certificate2 ImpostaCertificatoSogei(string codiceFiscaleOperatore, ref string pinSmartCard)
@@ -78,11 +78,13 @@ namespace LACN
             {
                 PIN = frmPIN.PIN;
             }
+            frmPIN.Dispose();
             if (!string.IsNullOrEmpty(PIN))
             {
                 try
                 {
                     CertificatoDiAutenticazione.SetPinForPrivateKey(PIN);
+                    tentativoPin = 1;
                     return PIN;
                 }
                 catch (Exception ex)

@@ -43,7 +43,7 @@ namespace LACN
 
             // The literal password "cns_mode" (any case) selects smart card login; then username
             // and password are not checked here and the certificate path below is used instead.
-            if (cred.Password.ToLower() != "cns_mode")
+            if (cred.Password?.ToLower() != "cns_mode")
             {
                 if (String.IsNullOrEmpty(cred.Username) || String.IsNullOrEmpty(cred.Password))
                 {
@@ -96,7 +96,7 @@ namespace LACN
             X509Certificate2 clientCertificate = null;
             // Must match the check in GetElencoAssistiti case-insensitively, otherwise a card
             // login would be treated as a credential login.
-            if (cred.Password.ToLower() == "cns_mode")
+            if (cred.Password?.ToLower() == "cns_mode")
             {
                 SmartcardManager smart = SmartcardManager.GetManager();
                 // Reader presence is checked before card presence so the user gets the more

@@ -44,8 +44,8 @@ namespace LACN
 
 
         /// <summary>
-        /// Counts wrong PIN entries across calls on this instance and is never reset here, so after
-        /// three failures later wrong PINs go straight to the final-attempt path.
+        /// Counts wrong PIN entries across calls on this instance; a PIN the card accepts sets it
+        /// back to 1.
         /// </summary>
         int tentativoPin = 1;
 
@@ -404,6 +404,7 @@ namespace LACN
             {
                 pinsmartcardAutenticazione = f.PIN;
             }
+            f.Dispose();
 
 
 
@@ -412,6 +413,7 @@ namespace LACN
                 try
                 {
                     X509Certificate2Extension.SetPinForPrivateKey(CertificatoDiAutenticazione, pinsmartcardAutenticazione);
+                    tentativoPin = 1;
 
                     return (pinsmartcardAutenticazione);
                 }

@@ -439,8 +439,11 @@ namespace LACN
             #region CONTROLLO ACCESSO
 
             //in caso di problemi con l'accesso mostra un messaggio e termina la funzionalita'
-            if (cm.CredenzialiTSLocked())
-                throw new Exception("Servizio bloccato perchè le credenziali dell'utente non sono valide.\nControllare o rinnovare le stesse se scadute collegandosi al portale Progetto Tessera Sanitaria.");
+            if (!"060".Equals(((Beans.User)Globals.User).CodiceRegione))
+            {
+                if (cm.CredenzialiTSLocked())
+                    throw new Exception("Servizio bloccato perchè le credenziali dell'utente non sono valide.\nControllare o rinnovare le stesse se scadute collegandosi al portale Progetto Tessera Sanitaria.");
+            }
 
             //NB: si assume che se MW è abilitato per le Smart Card, lo sia anche nelle impostazioni del modulo
             bool debug = GenericUtils.StrToYesNo(millewin.GetOpzione(TipoOpzione.Generiche, "debug"), false);

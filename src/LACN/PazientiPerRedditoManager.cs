@@ -88,7 +88,7 @@ namespace LACN
 
             // The password value "cns_mode", in any case, selects smart-card login. Username and
             // password are then not checked, because the client certificate replaces them.
-            if (cred.Password.ToLower() != "cns_mode")
+            if (cred.Password?.ToLower() != "cns_mode")
             {
                 if (string.IsNullOrEmpty(cred.Username) ||
                    string.IsNullOrEmpty(cred.Password))

@@ -568,7 +568,7 @@ public class SendToMefManager : IDisposable
 			
 			if (barc == null)
 			{
-				if (impeg_t.IdAggiuntivo.Length == 15)
+				if (!string.IsNullOrEmpty(impeg_t.IdAggiuntivo) && impeg_t.IdAggiuntivo.Length == 15)
 				{
 					barc = new Barcode();
 					barc.Bar1 = impeg_t.IdAggiuntivo.Substring(0, 5);
@@ -668,7 +668,7 @@ public class SendToMefManager : IDisposable
 
             if (barc == null)
             {
-                if (impeg_t.IdAggiuntivo.Length == 15)
+                if (!string.IsNullOrEmpty(impeg_t.IdAggiuntivo) && impeg_t.IdAggiuntivo.Length == 15)
                 {
                     barc = new Barcode();
                     barc.Bar1 = impeg_t.IdAggiuntivo.Substring(0, 5);
@@ -766,7 +766,7 @@ public class SendToMefManager : IDisposable
 
             if (barc == null)
             {
-                if (impeg_t.IdAggiuntivo.Length == 15)
+                if (!string.IsNullOrEmpty(impeg_t.IdAggiuntivo) && impeg_t.IdAggiuntivo.Length == 15)
                 {
                     barc = new Barcode();
                     barc.Bar1 = impeg_t.IdAggiuntivo.Substring(0, 5);

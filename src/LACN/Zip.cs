@@ -2,6 +2,7 @@ using System;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using Beans;
 using iTextSharp.text.pdf;
@@ -35,9 +36,9 @@ namespace LACN
             {
                 fz.UseZip64 = UseZip64.Off;
             }
-            // The file name is passed as FastZip's regular-expression name filter with recursion
-            // off. Every file in that directory whose name matches is packed.
-            fz.CreateZip(Zipfilename, dirpath, false, file);
+            // FastZip's name filter is a regular expression tried on each full path, so the file
+            // name is escaped and anchored: only that file is packed, with recursion off.
+            fz.CreateZip(Zipfilename, dirpath, false, @"(^|[\\/])" + Regex.Escape(file) + "$");
         }
 
         public static void ZipFile(string filename, string zipfilename, string password)
@@ -52,7 +53,7 @@ namespace LACN
 
             FastZip fz = new FastZip();
             fz.Password = password;
-            fz.CreateZip(zipfilename, dirpath, false, file);
+            fz.CreateZip(zipfilename, dirpath, false, @"(^|[\\/])" + Regex.Escape(file) + "$");
         }
         public static void ZipFile(MemoryStream memStreamIn, string FileToZipName, string zipfilename, string password)
         {
