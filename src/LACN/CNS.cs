@@ -31,8 +31,8 @@ namespace LACN
 
 
         /// <summary>
-        /// Shared by every call; a PIN the card accepts sets it back to 1, as the card's own
-        /// counter is.
+        /// Shared by every call; a PIN the card accepts sets it back to 1, as the card resets its
+        /// own counter.
         /// </summary>
         private static int tentativoPin = 1;
         public static X509Certificate2 ImpostaCertificatoSogei(string codiceFiscaleOperatore, ref string pinSmartCard)
