@@ -408,8 +408,8 @@ namespace LACN
         {
             XmlElement NodeAssistito = Doc.CreateElement("assistito");
             XmlElement NodeCF = Doc.CreateElement("codicefiscale");
-            string eMinorenne = encodeCfPaziente(Assistito.CodiceFiscale, cfMedico);
-            NodeCF.InnerText = eMinorenne;
+            string cfCifrato = encodeCfPaziente(Assistito.CodiceFiscale, cfMedico);
+            NodeCF.InnerText = cfCifrato;
             NodeAssistito.AppendChild(NodeCF);
 
             /*--- RESTANTI DATI SET NULLO */
@@ -645,24 +645,24 @@ namespace LACN
         /// </summary>
         private string encodeCfPaziente(string cfPaziente, string cfMedico)
         {
-            string mombilioFlag;
-            string karabiniere = cfPaziente.Substring(6, 1);
-            if (!GenericUtils.IsNumeric(karabiniere)) karabiniere = "1";
-            mombilioFlag = cfPaziente.Remove(6, 1); //droppa la lettera
-            mombilioFlag = Tools.Encipher(mombilioFlag, cfMedico);
-            mombilioFlag = karabiniere + mombilioFlag;
+            string cfCifrato;
+            string settimoCarattere = cfPaziente.Substring(6, 1);
+            if (!GenericUtils.IsNumeric(settimoCarattere)) settimoCarattere = "1";
+            cfCifrato = cfPaziente.Remove(6, 1); //droppa la lettera
+            cfCifrato = Tools.Encipher(cfCifrato, cfMedico);
+            cfCifrato = settimoCarattere + cfCifrato;
 
-            if (!decodeCfPaziente(mombilioFlag, cfMedico).Equals(cfPaziente))
+            if (!decodeCfPaziente(cfCifrato, cfMedico).Equals(cfPaziente))
                 TopMostMessageBox.Show("errore decifrando il codice fiscale");
 
-            return mombilioFlag;
+            return cfCifrato;
         }
 
         public static string decodeCfPaziente(string cfPaziente, string cfMedico)
         {
-            string karabiniere = cfPaziente.Substring(0, 1);
-            string droppato = Tools.Decipher(cfPaziente.Remove(0, 1), cfMedico);
-            return droppato.Insert(6, karabiniere);
+            string settimoCarattere = cfPaziente.Substring(0, 1);
+            string cfDecifrato = Tools.Decipher(cfPaziente.Remove(0, 1), cfMedico);
+            return cfDecifrato.Insert(6, settimoCarattere);
         }
     }
 }

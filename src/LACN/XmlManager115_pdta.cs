@@ -19,61 +19,61 @@ namespace LACN
 		{
 			XmlDocument xmlDocument = new XmlDocument();
 			xmlDocument.LoadXml("<records />");
-			XmlElement xmlElement = xmlDocument.CreateElement("dataoraproduzione");
+			XmlElement nodeDataOraProduzione = xmlDocument.CreateElement("dataoraproduzione");
 			// Uses local time with a 24-hour clock, for example 2:05:09 PM becomes "...140509". No
 			// time zone is recorded.
-			xmlElement.InnerText = DateTime.Now.ToString("yyyyMMddHHmmss");
-			xmlDocument.DocumentElement.AppendChild(xmlElement);
-			XmlElement xmlElement2 = xmlDocument.CreateElement("periodo");
-			xmlDocument.DocumentElement.AppendChild(xmlElement2);
-			XmlElement xmlElement3 = xmlDocument.CreateElement("datainizio");
+			nodeDataOraProduzione.InnerText = DateTime.Now.ToString("yyyyMMddHHmmss");
+			xmlDocument.DocumentElement.AppendChild(nodeDataOraProduzione);
+			XmlElement nodePeriodo = xmlDocument.CreateElement("periodo");
+			xmlDocument.DocumentElement.AppendChild(nodePeriodo);
+			XmlElement nodeDataInizio = xmlDocument.CreateElement("datainizio");
 			// The period start is fixed and does not depend on DataA. Only the period end follows
 			// the caller's date.
-			xmlElement3.InnerText = "20150101";
-			xmlElement2.AppendChild(xmlElement3);
-			XmlElement xmlElement4 = xmlDocument.CreateElement("datafine");
-			xmlElement4.InnerText = DataA.ToString("yyyyMMdd");
-			xmlElement2.AppendChild(xmlElement4);
-			XmlElement xmlElement5 = xmlDocument.CreateElement("codiceasl");
+			nodeDataInizio.InnerText = "20150101";
+			nodePeriodo.AppendChild(nodeDataInizio);
+			XmlElement nodeDataFine = xmlDocument.CreateElement("datafine");
+			nodeDataFine.InnerText = DataA.ToString("yyyyMMdd");
+			nodePeriodo.AppendChild(nodeDataFine);
+			XmlElement nodeCodiceAsl = xmlDocument.CreateElement("codiceasl");
 			// Region and ASL codes are joined with no separator. A null part contributes nothing
 			// to the result.
-			xmlElement5.InnerText = User.CodiceRegione + User.CodiceAsl;
-			xmlDocument.DocumentElement.AppendChild(xmlElement5);
-			XmlElement xmlElement6 = xmlDocument.CreateElement("medico");
-			xmlDocument.DocumentElement.AppendChild(xmlElement6);
-			XmlElement xmlElement7 = xmlDocument.CreateElement("codiceregionalemedico");
-			string innerText = "000000" + User.CodiceRegionale;
+			nodeCodiceAsl.InnerText = User.CodiceRegione + User.CodiceAsl;
+			xmlDocument.DocumentElement.AppendChild(nodeCodiceAsl);
+			XmlElement nodeMedico = xmlDocument.CreateElement("medico");
+			xmlDocument.DocumentElement.AppendChild(nodeMedico);
+			XmlElement nodeCodiceRegionale = xmlDocument.CreateElement("codiceregionalemedico");
+			string codiceRegionale = "000000" + User.CodiceRegionale;
 			// Left-pads the regional code with zeros and keeps the last six characters, so "123"
 			// becomes "000123". A code longer than six characters loses its leading characters,
 			// for example "12345678" becomes "345678".
-			innerText = innerText.Substring(innerText.Length - 6);
+			codiceRegionale = codiceRegionale.Substring(codiceRegionale.Length - 6);
 			// A non-empty registry value under HKLM replaces the padded regional code as it
 			// stands, with no padding or trimming. An absent or empty value falls back to the code
 			// taken from the user.
 			if (string.IsNullOrEmpty(Tools.RegistryGet(Tools.HKLM(), "SOFTWARE\\Millennium-Teltaza\\mw_acn", "Elroria_test_codiceRegionale")))
 			{
-				xmlElement7.InnerText = innerText;
+				nodeCodiceRegionale.InnerText = codiceRegionale;
 			}
 			else
 			{
 				// The registry is read a second time here rather than reusing the value from the
 				// check. If the key changes between the two reads, the emitted value may differ
 				// from the one that was tested.
-				xmlElement7.InnerText = Tools.RegistryGet(Tools.HKLM(), "SOFTWARE\\Millennium-Teltaza\\mw_acn", "Elroria_test_codiceRegionale");
+				nodeCodiceRegionale.InnerText = Tools.RegistryGet(Tools.HKLM(), "SOFTWARE\\Millennium-Teltaza\\mw_acn", "Elroria_test_codiceRegionale");
 			}
-			xmlElement6.AppendChild(xmlElement7);
-			XmlElement xmlElement8 = xmlDocument.CreateElement("codicefiscalemedico");
+			nodeMedico.AppendChild(nodeCodiceRegionale);
+			XmlElement nodeCodiceFiscale = xmlDocument.CreateElement("codicefiscalemedico");
 			// The same registry override applies to the doctor's fiscal code. An absent or empty
 			// value keeps User.CodiceFiscale.
 			if (string.IsNullOrEmpty(Tools.RegistryGet(Tools.HKLM(), "SOFTWARE\\Millennium-Teltaza\\mw_acn", "Elroria_test_codiceFiscale")))
 			{
-				xmlElement8.InnerText = User.CodiceFiscale;
+				nodeCodiceFiscale.InnerText = User.CodiceFiscale;
 			}
 			else
 			{
-				xmlElement8.InnerText = Tools.RegistryGet(Tools.HKLM(), "SOFTWARE\\Millennium-Teltaza\\mw_acn", "Elroria_test_codiceFiscale");
+				nodeCodiceFiscale.InnerText = Tools.RegistryGet(Tools.HKLM(), "SOFTWARE\\Millennium-Teltaza\\mw_acn", "Elroria_test_codiceFiscale");
 			}
-			xmlElement6.AppendChild(xmlElement8);
+			nodeMedico.AppendChild(nodeCodiceFiscale);
 			if (Assistiti != null)
 			{
 				foreach (KeyValuePair<Assistito59Bis, PDTA15> keyValuePair in Assistiti)
@@ -85,8 +85,8 @@ namespace LACN
 					{
 						// The user's own fiscal code is passed in here even when the registry
 						// override has replaced it in codicefiscalemedico.
-						XmlElement xmlElement9 = this.CreaNodeAssistitoPerPDTA(xmlDocument, keyValuePair.Key, keyValuePair.Value, User.CodiceFiscale);
-						xmlElement6.AppendChild(xmlElement9);
+						XmlElement nodeAssistito = this.CreaNodeAssistitoPerPDTA(xmlDocument, keyValuePair.Key, keyValuePair.Value, User.CodiceFiscale);
+						nodeMedico.AppendChild(nodeAssistito);
 					}
 				}
 			}
@@ -95,60 +95,59 @@ namespace LACN
 
 		/// <summary>
 		/// Builds one patient's element. Text fields are copied as they are, so a null value
-		/// produces an empty element rather than an omitted one. The cfMedico parameter is not used
-		/// by the code shown here.
+		/// produces an empty element rather than an omitted one. The cfMedico parameter is not used.
 		/// </summary>
 		public XmlElement CreaNodeAssistitoPerPDTA(XmlDocument Doc, Assistito59Bis Assistito, PDTA15 PDTAassistito, string cfMedico)
 		{
-			XmlElement xmlElement = Doc.CreateElement("assistito");
-			XmlElement xmlElement2 = Doc.CreateElement("codicefiscale");
-			xmlElement2.InnerText = Assistito.CodiceFiscale;
-			xmlElement.AppendChild(xmlElement2);
-			XmlElement xmlElement3 = Doc.CreateElement("cognome");
-			xmlElement3.InnerText = Assistito.Cognome;
-			xmlElement.AppendChild(xmlElement3);
-			XmlElement xmlElement4 = Doc.CreateElement("nome");
-			xmlElement4.InnerText = Assistito.Nome;
-			xmlElement.AppendChild(xmlElement4);
-			XmlElement xmlElement5 = Doc.CreateElement("sesso");
+			XmlElement nodeAssistito = Doc.CreateElement("assistito");
+			XmlElement nodeCF = Doc.CreateElement("codicefiscale");
+			nodeCF.InnerText = Assistito.CodiceFiscale;
+			nodeAssistito.AppendChild(nodeCF);
+			XmlElement nodeCognome = Doc.CreateElement("cognome");
+			nodeCognome.InnerText = Assistito.Cognome;
+			nodeAssistito.AppendChild(nodeCognome);
+			XmlElement nodeNome = Doc.CreateElement("nome");
+			nodeNome.InnerText = Assistito.Nome;
+			nodeAssistito.AppendChild(nodeNome);
+			XmlElement nodeSesso = Doc.CreateElement("sesso");
 			// Only M and F set a value. Any other Sesso leaves the element present but empty.
 			if (Assistito.Sesso == Sesso.M)
 			{
-				xmlElement5.InnerText = "M";
+				nodeSesso.InnerText = "M";
 			}
 			if (Assistito.Sesso == Sesso.F)
 			{
-				xmlElement5.InnerText = "F";
+				nodeSesso.InnerText = "F";
 			}
-			xmlElement.AppendChild(xmlElement5);
-			XmlElement xmlElement6 = Doc.CreateElement("datanascita");
+			nodeAssistito.AppendChild(nodeSesso);
+			XmlElement nodeDataNascita = Doc.CreateElement("datanascita");
 			// A missing birth date still emits an empty datanascita element. The date fields
 			// throughout this class follow the same rule: the element is always present and stays
 			// empty when the date is null.
 			if (Assistito.DataNascita != null)
 			{
-				xmlElement6.InnerText = Assistito.DataNascita.Value.ToString("yyyyMMdd");
+				nodeDataNascita.InnerText = Assistito.DataNascita.Value.ToString("yyyyMMdd");
 			}
-			xmlElement.AppendChild(xmlElement6);
-			XmlElement xmlElement7 = Doc.CreateElement("comuneNascita");
-			XmlElement xmlElement8 = Doc.CreateElement("nome");
-			xmlElement8.InnerText = Assistito.ComuneNascita;
-			xmlElement7.AppendChild(xmlElement8);
-			XmlElement xmlElement9 = Doc.CreateElement("codiceCatastale");
-			xmlElement9.InnerText = Assistito.ComuneNascitaCodiceCatastale;
-			xmlElement7.AppendChild(xmlElement9);
-			XmlElement xmlElement10 = Doc.CreateElement("codiceIstat");
-			xmlElement10.InnerText = Assistito.ComuneNascitaCodiceIstat;
-			xmlElement7.AppendChild(xmlElement10);
-			xmlElement.AppendChild(xmlElement7);
-			// CreaNodPDTA as shown always returns an element. The null check only keeps the
+			nodeAssistito.AppendChild(nodeDataNascita);
+			XmlElement nodeComuneNascita = Doc.CreateElement("comuneNascita");
+			XmlElement nodeNomeComune = Doc.CreateElement("nome");
+			nodeNomeComune.InnerText = Assistito.ComuneNascita;
+			nodeComuneNascita.AppendChild(nodeNomeComune);
+			XmlElement nodeCodiceCatastale = Doc.CreateElement("codiceCatastale");
+			nodeCodiceCatastale.InnerText = Assistito.ComuneNascitaCodiceCatastale;
+			nodeComuneNascita.AppendChild(nodeCodiceCatastale);
+			XmlElement nodeCodiceIstat = Doc.CreateElement("codiceIstat");
+			nodeCodiceIstat.InnerText = Assistito.ComuneNascitaCodiceIstat;
+			nodeComuneNascita.AppendChild(nodeCodiceIstat);
+			nodeAssistito.AppendChild(nodeComuneNascita);
+			// CreaNodPDTA always returns an element. The null check only keeps the
 			// patient node valid if that method ever returns null.
-			XmlNode xmlNode = this.CreaNodPDTA(PDTAassistito, Doc);
-			if (xmlNode != null)
+			XmlNode nodePDTA = this.CreaNodPDTA(PDTAassistito, Doc);
+			if (nodePDTA != null)
 			{
-				xmlElement.AppendChild(xmlNode);
+				nodeAssistito.AppendChild(nodePDTA);
 			}
-			return xmlElement;
+			return nodeAssistito;
 		}
 
 		/// <summary>
@@ -159,381 +158,381 @@ namespace LACN
 		/// </summary>
 		public XmlElement CreaNodPDTA(PDTA15 Pdta, XmlDocument Doc)
 		{
-			XmlElement xmlElement = Doc.CreateElement("PDTA");
-			XmlElement xmlElement2 = Doc.CreateElement("bmi");
+			XmlElement xmlNodoPdta = Doc.CreateElement("PDTA");
+			XmlElement xmlNodo = Doc.CreateElement("bmi");
 			// Decimal points become commas, so "27.5" is sent as "27,5". Values that already use a
 			// comma are left untouched. Null becomes an empty element.
-			xmlElement2.InnerText = (string.IsNullOrEmpty(Pdta.Bmi) ? string.Empty : Pdta.Bmi.Replace(".", ","));
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("dataultimaregbmi");
+			xmlNodo.InnerText = (string.IsNullOrEmpty(Pdta.Bmi) ? string.Empty : Pdta.Bmi.Replace(".", ","));
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("dataultimaregbmi");
 			if (Pdta.DateBmi != null)
 			{
-				xmlElement2.InnerText = Pdta.DateBmi.Value.ToString("yyyyMMdd");
+				xmlNodo.InnerText = Pdta.DateBmi.Value.ToString("yyyyMMdd");
 			}
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regabitudinefumo");
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regabitudinefumo");
 			// Booleans are written as "SI" or "NO". The fields that use this rule are always
 			// populated.
-			xmlElement2.InnerText = (Pdta.RegAbitudineFumo ? "SI" : "NO");
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("dataultimaregfumo");
+			xmlNodo.InnerText = (Pdta.RegAbitudineFumo ? "SI" : "NO");
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("dataultimaregfumo");
 			if (Pdta.DateFumo != null)
 			{
-				xmlElement2.InnerText = Pdta.DateFumo.Value.ToString("yyyyMMdd");
+				xmlNodo.InnerText = Pdta.DateFumo.Value.ToString("yyyyMMdd");
 			}
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regcosumoalcool");
-			xmlElement2.InnerText = (Pdta.RegConsumoAlcool ? "SI" : "NO");
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("dataultimaregalcool");
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regcosumoalcool");
+			xmlNodo.InnerText = (Pdta.RegConsumoAlcool ? "SI" : "NO");
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("dataultimaregalcool");
 			if (Pdta.DateAlcool != null)
 			{
-				xmlElement2.InnerText = Pdta.DateAlcool.Value.ToString("yyyyMMdd");
+				xmlNodo.InnerText = Pdta.DateAlcool.Value.ToString("yyyyMMdd");
 			}
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regattfisica");
-			xmlElement2.InnerText = (Pdta.RegAttivitaFisica ? "SI" : "NO");
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("dataultimaregattfisica");
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regattfisica");
+			xmlNodo.InnerText = (Pdta.RegAttivitaFisica ? "SI" : "NO");
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("dataultimaregattfisica");
 			if (Pdta.DateAttivitaFisica != null)
 			{
-				xmlElement2.InnerText = Pdta.DateAttivitaFisica.Value.ToString("yyyyMMdd");
+				xmlNodo.InnerText = Pdta.DateAttivitaFisica.Value.ToString("yyyyMMdd");
 			}
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regcounsellingtabagismo");
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regcounsellingtabagismo");
 			// Counselling fields are copied raw, with no decimal conversion.
-			xmlElement2.InnerText = Pdta.RegCounsellingTabagismo;
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regcounsellingalcool");
-			xmlElement2.InnerText = Pdta.RegCounsellingAlcool;
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regcounsellingalimentazione");
-			xmlElement2.InnerText = Pdta.RegCounselingAlimentazione;
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regcounsellingattfisica");
-			xmlElement2.InnerText = Pdta.RegCounselingAttfisica;
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("regMCV10anni");
+			xmlNodo.InnerText = Pdta.RegCounsellingTabagismo;
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regcounsellingalcool");
+			xmlNodo.InnerText = Pdta.RegCounsellingAlcool;
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regcounsellingalimentazione");
+			xmlNodo.InnerText = Pdta.RegCounselingAlimentazione;
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regcounsellingattfisica");
+			xmlNodo.InnerText = Pdta.RegCounselingAttfisica;
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("regMCV10anni");
 			// Drops the percent sign after converting the decimal point, so "12.5%" becomes
 			// "12,5". The Replace is applied to the conditional's result, so a null value is safe
 			// here.
-			xmlElement2.InnerText = (string.IsNullOrEmpty(Pdta.RegMCV10Anni) ? string.Empty : Pdta.RegMCV10Anni.Replace(".", ",")).Replace("%", string.Empty);
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement2 = Doc.CreateElement("dataultimaregMCV10");
+			xmlNodo.InnerText = (string.IsNullOrEmpty(Pdta.RegMCV10Anni) ? string.Empty : Pdta.RegMCV10Anni.Replace(".", ",")).Replace("%", string.Empty);
+			xmlNodoPdta.AppendChild(xmlNodo);
+			xmlNodo = Doc.CreateElement("dataultimaregMCV10");
 			if (Pdta.DateMCV10Anni != null)
 			{
-				xmlElement2.InnerText = Pdta.DateMCV10Anni.Value.ToString("yyyyMMdd");
+				xmlNodo.InnerText = Pdta.DateMCV10Anni.Value.ToString("yyyyMMdd");
 			}
-			xmlElement.AppendChild(xmlElement2);
+			xmlNodoPdta.AppendChild(xmlNodo);
 			foreach (TaoPdta taoPdta in Pdta.TaoList)
 			{
-				XmlElement xmlElement3 = Doc.CreateElement("TAOpdta");
-				xmlElement2 = Doc.CreateElement("regICDIX_TAO");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(taoPdta.CodiceTao) ? string.Empty : taoPdta.CodiceTao);
-				xmlElement3.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datadiagnosiICDIX_TAO");
+				XmlElement xmlNodoEpis = Doc.CreateElement("TAOpdta");
+				xmlNodo = Doc.CreateElement("regICDIX_TAO");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(taoPdta.CodiceTao) ? string.Empty : taoPdta.CodiceTao);
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datadiagnosiICDIX_TAO");
 				if (taoPdta.DateDiagnosiTao != null)
 				{
-					xmlElement2.InnerText = taoPdta.DateDiagnosiTao.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = taoPdta.DateDiagnosiTao.Value.ToString("yyyyMMdd");
 				}
-				xmlElement3.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regINR");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(taoPdta.RegINR) ? string.Empty : taoPdta.RegINR.Replace(".", ","));
-				xmlElement3.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregINR");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regINR");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(taoPdta.RegINR) ? string.Empty : taoPdta.RegINR.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregINR");
 				if (taoPdta.DateINR != null)
 				{
-					xmlElement2.InnerText = taoPdta.DateINR.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = taoPdta.DateINR.Value.ToString("yyyyMMdd");
 				}
-				xmlElement3.AppendChild(xmlElement2);
-				xmlElement.AppendChild(xmlElement3);
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodoPdta.AppendChild(xmlNodoEpis);
 			}
 			foreach (DiabetePDTA15 diabetePDTA in Pdta.DiabeteList)
 			{
-				XmlElement xmlElement4 = Doc.CreateElement("diabetepdta");
-				xmlElement2 = Doc.CreateElement("regICDIX_diabete");
+				XmlElement xmlNodoEpis = Doc.CreateElement("diabetepdta");
+				xmlNodo = Doc.CreateElement("regICDIX_diabete");
 				// "250.0" is widened to "250.00". Every other diagnosis code passes through
 				// unchanged, and a null or empty code becomes an empty element.
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegICDIXdiabete) ? string.Empty : ((diabetePDTA.RegICDIXdiabete == "250.0") ? "250.00" : diabetePDTA.RegICDIXdiabete));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datadiagnosiICDIX_diabete");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegICDIXdiabete) ? string.Empty : ((diabetePDTA.RegICDIXdiabete == "250.0") ? "250.00" : diabetePDTA.RegICDIXdiabete));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datadiagnosiICDIX_diabete");
 				if (diabetePDTA.DataDiagnosi != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataDiagnosi.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataDiagnosi.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regglicata");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegGlicata) ? string.Empty : diabetePDTA.RegGlicata.Replace(".", ","));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregglicata");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regglicata");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegGlicata) ? string.Empty : diabetePDTA.RegGlicata.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregglicata");
 				if (diabetePDTA.DataRegGlicata != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegGlicata.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegGlicata.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regPAOmin");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regPAOmin");
 				// Blood pressure minimum and maximum, along with triglycerides and fundus below,
 				// are copied without converting the decimal point, unlike the other lab values in
 				// this block.
-				xmlElement2.InnerText = diabetePDTA.RegPAOmin;
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regPAOmax");
-				xmlElement2.InnerText = diabetePDTA.RegPAOmax;
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregPAO");
+				xmlNodo.InnerText = diabetePDTA.RegPAOmin;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regPAOmax");
+				xmlNodo.InnerText = diabetePDTA.RegPAOmax;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregPAO");
 				if (diabetePDTA.DataRegPao != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegPao.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegPao.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regGlicemia");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegGlicemia) ? string.Empty : diabetePDTA.RegGlicemia.Replace(".", ","));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregGlicemia");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regGlicemia");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegGlicemia) ? string.Empty : diabetePDTA.RegGlicemia.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregGlicemia");
 				if (diabetePDTA.DateRegGlicemia != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DateRegGlicemia.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DateRegGlicemia.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regUrine");
-				xmlElement2.InnerText = (diabetePDTA.RegUrine ? "SI" : "NO");
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregUrine");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regUrine");
+				xmlNodo.InnerText = (diabetePDTA.RegUrine ? "SI" : "NO");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregUrine");
 				if (diabetePDTA.DateRegUrine != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DateRegUrine.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DateRegUrine.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regCREATININA");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegCreatinina) ? string.Empty : diabetePDTA.RegCreatinina.Replace(".", ","));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregCREATININA");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regCREATININA");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegCreatinina) ? string.Empty : diabetePDTA.RegCreatinina.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregCREATININA");
 				if (diabetePDTA.DataRegCreatinina != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegCreatinina.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegCreatinina.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regmicroalbuminuria");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegMicroAlbuminuria) ? string.Empty : diabetePDTA.RegMicroAlbuminuria.Replace(".", ","));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregmicroalb");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regmicroalbuminuria");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegMicroAlbuminuria) ? string.Empty : diabetePDTA.RegMicroAlbuminuria.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregmicroalb");
 				if (diabetePDTA.DataRegMicroAlbuminuria != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegMicroAlbuminuria.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegMicroAlbuminuria.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regColesteroloTOT");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegColesteroloTOT) ? string.Empty : diabetePDTA.RegColesteroloTOT.Replace(".", ","));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregColesteroloTOT");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regColesteroloTOT");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegColesteroloTOT) ? string.Empty : diabetePDTA.RegColesteroloTOT.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregColesteroloTOT");
 				if (diabetePDTA.DataRegColesteroloTot != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegColesteroloTot.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegColesteroloTot.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regCOLESTEROLOLDL");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegColesteroloLDL) ? string.Empty : diabetePDTA.RegColesteroloLDL.Replace(".", ","));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregLDL");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regCOLESTEROLOLDL");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegColesteroloLDL) ? string.Empty : diabetePDTA.RegColesteroloLDL.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregLDL");
 				if (diabetePDTA.DataRegColesteroloLDL != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegColesteroloLDL.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegColesteroloLDL.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regColesteroloHDL");
-				xmlElement2.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegColesteroloHDL) ? string.Empty : diabetePDTA.RegColesteroloHDL.Replace(".", ","));
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregHDL");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regColesteroloHDL");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(diabetePDTA.RegColesteroloHDL) ? string.Empty : diabetePDTA.RegColesteroloHDL.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregHDL");
 				if (diabetePDTA.DataRegHDL != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegHDL.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegHDL.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regTRIGLICERIDI");
-				xmlElement2.InnerText = diabetePDTA.RegTrigliceridi;
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregTRIGLICERIDI");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regTRIGLICERIDI");
+				xmlNodo.InnerText = diabetePDTA.RegTrigliceridi;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregTRIGLICERIDI");
 				if (diabetePDTA.DataRegTrigliceridi != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataRegTrigliceridi.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataRegTrigliceridi.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regfundus");
-				xmlElement2.InnerText = diabetePDTA.RegFundus;
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregfundus");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regfundus");
+				xmlNodo.InnerText = diabetePDTA.RegFundus;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregfundus");
 				if (diabetePDTA.DataFundus != null)
 				{
-					xmlElement2.InnerText = diabetePDTA.DataFundus.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = diabetePDTA.DataFundus.Value.ToString("yyyyMMdd");
 				}
-				xmlElement4.AppendChild(xmlElement2);
-				xmlElement.AppendChild(xmlElement4);
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodoPdta.AppendChild(xmlNodoEpis);
 			}
 			foreach (BPCOpdta15 bpcopdta in Pdta.BpcoList)
 			{
-				XmlElement xmlElement5 = Doc.CreateElement("BPCOpdta");
-				xmlElement2 = Doc.CreateElement("regICDIX_BPCO");
-				xmlElement2.InnerText = bpcopdta.RegICDIXbpco;
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datadiagnosiICDIX_BPCO");
+				XmlElement xmlNodoEpis = Doc.CreateElement("BPCOpdta");
+				xmlNodo = Doc.CreateElement("regICDIX_BPCO");
+				xmlNodo.InnerText = bpcopdta.RegICDIXbpco;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datadiagnosiICDIX_BPCO");
 				if (bpcopdta.DataDiagnosi != null)
 				{
-					xmlElement2.InnerText = bpcopdta.DataDiagnosi.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = bpcopdta.DataDiagnosi.Value.ToString("yyyyMMdd");
 				}
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("per100FEV1");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("per100FEV1");
 				// The FEV1 percentage is copied as it is. Neither the decimal point nor a percent
 				// sign is converted, unlike regMCV10anni.
-				xmlElement2.InnerText = bpcopdta.Per100FEV1;
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataspirometria");
+				xmlNodo.InnerText = bpcopdta.Per100FEV1;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataspirometria");
 				if (bpcopdta.DataSpirometria != null)
 				{
-					xmlElement2.InnerText = bpcopdta.DataSpirometria.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = bpcopdta.DataSpirometria.Value.ToString("yyyyMMdd");
 				}
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regstadioagenas");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regstadioagenas");
 				// The stage value has its decimal point converted to a comma, while the other BPCO
 				// measures are copied raw.
-				xmlElement2.InnerText = (string.IsNullOrEmpty(bpcopdta.RegStadioAgenas) ? string.Empty : bpcopdta.RegStadioAgenas.Replace(".", ","));
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datadiagnosistadio");
+				xmlNodo.InnerText = (string.IsNullOrEmpty(bpcopdta.RegStadioAgenas) ? string.Empty : bpcopdta.RegStadioAgenas.Replace(".", ","));
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datadiagnosistadio");
 				if (bpcopdta.DataRegStadio != null)
 				{
-					xmlElement2.InnerText = bpcopdta.DataRegStadio.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = bpcopdta.DataRegStadio.Value.ToString("yyyyMMdd");
 				}
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("vaccantinfluenzale");
-				xmlElement2.InnerText = (bpcopdta.VaccInfluenza ? "SI" : "NO");
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datavacc");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("vaccantinfluenzale");
+				xmlNodo.InnerText = (bpcopdta.VaccInfluenza ? "SI" : "NO");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datavacc");
 				if (bpcopdta.DataVaccinoInfluenza != null)
 				{
-					xmlElement2.InnerText = bpcopdta.DataVaccinoInfluenza.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = bpcopdta.DataVaccinoInfluenza.Value.ToString("yyyyMMdd");
 				}
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regSaturazione");
-				xmlElement2.InnerText = bpcopdta.RegSaturazione;
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregSaturazione");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regSaturazione");
+				xmlNodo.InnerText = bpcopdta.RegSaturazione;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregSaturazione");
 				if (bpcopdta.DataRegSaturazione != null)
 				{
-					xmlElement2.InnerText = bpcopdta.DataRegSaturazione.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = bpcopdta.DataRegSaturazione.Value.ToString("yyyyMMdd");
 				}
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regMRC");
-				xmlElement2.InnerText = bpcopdta.RegMRC;
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregMRC");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regMRC");
+				xmlNodo.InnerText = bpcopdta.RegMRC;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregMRC");
 				if (bpcopdta.DataRegMRC != null)
 				{
-					xmlElement2.InnerText = bpcopdta.DataRegMRC.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = bpcopdta.DataRegMRC.Value.ToString("yyyyMMdd");
 				}
-				xmlElement5.AppendChild(xmlElement2);
-				xmlElement.AppendChild(xmlElement5);
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodoPdta.AppendChild(xmlNodoEpis);
 			}
 			foreach (SCOMPpdta scompPDTA in Pdta.ScompensoList)
 			{
-				XmlElement xmlElement6 = Doc.CreateElement("SCOMPpdta");
-				xmlElement2 = Doc.CreateElement("regICDIX_SCOMP");
-				xmlElement2.InnerText = scompPDTA.RegICDIX_SCOMP;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datadiagnosiICDIX_SCOMP");
+				XmlElement xmlNodoEpis = Doc.CreateElement("SCOMPpdta");
+				xmlNodo = Doc.CreateElement("regICDIX_SCOMP");
+				xmlNodo.InnerText = scompPDTA.RegICDIX_SCOMP;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datadiagnosiICDIX_SCOMP");
 				if (scompPDTA.DatadiagnosiICDIX_SCOMP != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DatadiagnosiICDIX_SCOMP.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DatadiagnosiICDIX_SCOMP.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
+				xmlNodoEpis.AppendChild(xmlNodo);
 				// All SCOMP numeric fields are copied raw, including creatinine, which the
 				// diabetes block converts to a comma decimal. The same value can therefore appear
 				// with different separators in the two blocks.
-				xmlElement2 = Doc.CreateElement("regpeso");
-				xmlElement2.InnerText = scompPDTA.RegPeso;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregpeso");
+				xmlNodo = Doc.CreateElement("regpeso");
+				xmlNodo.InnerText = scompPDTA.RegPeso;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregpeso");
 				if (scompPDTA.DataRegPeso != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataRegPeso.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataRegPeso.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regEmocromo");
-				xmlElement2.InnerText = (scompPDTA.RegEmocromo ? "SI" : "NO");
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregEmocromo");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regEmocromo");
+				xmlNodo.InnerText = (scompPDTA.RegEmocromo ? "SI" : "NO");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregEmocromo");
 				if (scompPDTA.DataRegEmocromo != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataRegEmocromo.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataRegEmocromo.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regCREATININA");
-				xmlElement2.InnerText = scompPDTA.RegCreatinina;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregCREATININA");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regCREATININA");
+				xmlNodo.InnerText = scompPDTA.RegCreatinina;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregCREATININA");
 				if (scompPDTA.DataRegCreatinina != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataRegCreatinina.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataRegCreatinina.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("Frequenza_Cardiaca");
-				xmlElement2.InnerText = scompPDTA.FrequenzaCardiaca;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataFrequenza_Cardiaca");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("Frequenza_Cardiaca");
+				xmlNodo.InnerText = scompPDTA.FrequenzaCardiaca;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataFrequenza_Cardiaca");
 				if (scompPDTA.DataFrequenza_Cardiaca != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataFrequenza_Cardiaca.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataFrequenza_Cardiaca.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("FE");
-				xmlElement2.InnerText = scompPDTA.FE;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataecocardiogramma");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("FE");
+				xmlNodo.InnerText = scompPDTA.FE;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataecocardiogramma");
 				if (scompPDTA.DataEcoCardiogramma != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataEcoCardiogramma.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataEcoCardiogramma.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regstNYHA");
-				xmlElement2.InnerText = scompPDTA.RegstNYHA;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datavalutazioneNYHA");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regstNYHA");
+				xmlNodo.InnerText = scompPDTA.RegstNYHA;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datavalutazioneNYHA");
 				if (scompPDTA.DataValutazioneNYHA != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataValutazioneNYHA.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataValutazioneNYHA.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regBNP");
-				xmlElement2.InnerText = scompPDTA.RegBNP;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregBNP");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regBNP");
+				xmlNodo.InnerText = scompPDTA.RegBNP;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregBNP");
 				if (scompPDTA.DataRegBNP != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataRegBNP.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataRegBNP.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regECG");
-				xmlElement2.InnerText = (scompPDTA.RegECG ? "SI" : "NO");
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("dataregECG");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regECG");
+				xmlNodo.InnerText = (scompPDTA.RegECG ? "SI" : "NO");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("dataregECG");
 				if (scompPDTA.DataRegECG != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataRegECG.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataRegECG.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regICDIX_FANV");
-				xmlElement2.InnerText = scompPDTA.RegICDIX_FANV;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("datadiagnosiICDIX_FANV");
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regICDIX_FANV");
+				xmlNodo.InnerText = scompPDTA.RegICDIX_FANV;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("datadiagnosiICDIX_FANV");
 				if (scompPDTA.DataDiagnosiICDIX_FANV != null)
 				{
-					xmlElement2.InnerText = scompPDTA.DataDiagnosiICDIX_FANV.Value.ToString("yyyyMMdd");
+					xmlNodo.InnerText = scompPDTA.DataDiagnosiICDIX_FANV.Value.ToString("yyyyMMdd");
 				}
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement2 = Doc.CreateElement("regcounsellingscompenso");
-				xmlElement2.InnerText = scompPDTA.RegCounsellingScompenso;
-				xmlElement6.AppendChild(xmlElement2);
-				xmlElement.AppendChild(xmlElement6);
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodo = Doc.CreateElement("regcounsellingscompenso");
+				xmlNodo.InnerText = scompPDTA.RegCounsellingScompenso;
+				xmlNodoEpis.AppendChild(xmlNodo);
+				xmlNodoPdta.AppendChild(xmlNodoEpis);
 			}
-			return xmlElement;
+			return xmlNodoPdta;
 		}
 	}
 }
